@@ -13,7 +13,7 @@ namespace ClaudeLauncher {
             OfficialDownloadService.ValidateFormat(path, ".msix");
             OfficialDownloadService.VerifyPublisher(path);
             string output;
-            try { output = CodexProcessService.RunPowerShell(BuildInstallScript(path), 1800); }
+            try { output = AILink.SystemPowerShell.Run(BuildInstallScript(path), 1800); }
             catch(InvalidOperationException error) {
                 // A retry with elevation is made only for errors that look like a permission
                 // problem, and only when the process is not already an administrator; otherwise

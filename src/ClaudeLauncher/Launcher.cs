@@ -69,5 +69,9 @@ namespace ClaudeLauncher
         /// Defaults to true, so a newly created state counts as already migrated.
         /// </summary>
         public bool MigrationCompleted = true;
+        /// <summary>
+        /// Set when the current API profile was retired with no other profile to fall back on.
+        /// </summary>
+        public bool RetiredProfileNeedsReplacement;
     }
 }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using CodexLauncher;
 
 namespace ClaudeLauncher
 {

@@ -642,5 +642,13 @@ namespace CodexLauncher {
             // from the bottom up.
             if (Directory.GetFileSystemEntries(directory).Length == 0) Directory.Delete(directory);
         }
-    }
+    
+
+        internal ConversationOperationLease TryAcquireOperation() { throw new NotImplementedException(); }
+        internal void PrepareActiveFiles(string id, List<string> paths) { throw new NotImplementedException(); }
+        internal List<string> CollectArtifacts(string id) { throw new NotImplementedException(); }
+        internal List<string> CollectPathsFromDatabase(string id, List<string> known) { throw new NotImplementedException(); }
+        internal void DeleteFiles(List<string> paths) { throw new NotImplementedException(); }
+        internal void Checkpoint() { throw new NotImplementedException(); }
+}
 }

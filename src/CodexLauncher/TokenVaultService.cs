@@ -7,6 +7,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using ClaudeLauncher;
+using ZCodeLink;
 
 namespace CodexLauncher
 {
