@@ -22,6 +22,10 @@ namespace CodexLauncher
 
         public AccountService(string sessionPath, bool legacy) { }
 
+        /// <summary>Logs in with user name and password against the site at baseUrl.</summary>
+        public Task LoginAsync(string baseUrl, string username, string password) { throw new NotImplementedException(); }
+        /// <summary>Forgets the session, in memory and in the session file.</summary>
+        public void Logout() { throw new NotImplementedException(); }
         public Task<Dictionary<string, object>> RequestJsonAsync(string method, string path, object body = null) { throw new NotImplementedException(); }
         public Task<List<Dictionary<string, object>>> PollRecentUsageLogsAsync(int seconds) { throw new NotImplementedException(); }
         public Task RefreshBalanceAsync() { throw new NotImplementedException(); }
