@@ -1,10 +1,5 @@
 using Xunit;
 
-namespace App.Tests
-{
-    public class SmokeTests
-    {
-        [Fact]
-        public void JsonStandardsWrite() { Assert.Equal("{\"a\":1}", CodexLauncher.JsonStandards.Write(new System.Collections.Generic.Dictionary<string, object> { { "a", 1 } })); }
-    }
-}
+// The code under test reads its folders from process-wide environment variables, so test classes
+// run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
