@@ -1079,20 +1079,19 @@ namespace CodexLauncher
                 threadId = ConversationDeletionService.NormalizeId(rawId);
                 var homeOverride = Environment.GetEnvironmentVariable("CODEXLINK_TEST_CODEX_HOME");
                 var codexHome = string.IsNullOrWhiteSpace(homeOverride) ? AILink.Paths.ConfigHome("codex") : homeOverride;
-                var history = new ConversationHistoryService(codexHome, "1.0.2");
                 var deletion = new ConversationDeletionService(codexHome);
                 ConversationOperationLease lease = null;
                 try {
                     lease = await Task.Run(() => deletion.TryAcquireOperation()).ConfigureAwait(false);
                     step = "读取本地记录";
-                    var paths = await Task.Run(() => history.SnapshotThreadFiles(threadId)).ConfigureAwait(false);
+                    var paths = await Task.Run(() => deletion.CapturePaths(threadId)).ConfigureAwait(false);
                     step = "停止对话写入";
                     var prepare = await RequestNativeThreadDeletionAsync(client, contextId, threadId, "prepare", false).ConfigureAwait(false);
                     step = "收集关联文件";
-                    await Task.Run(() => deletion.PrepareActiveFiles(threadId, paths)).ConfigureAwait(false);
+                    await Task.Run(() => deletion.MarkDeleted(threadId, paths)).ConfigureAwait(false);
                     // Replaces the snapshot list with a fresh collection taken after the page
                     // stopped writing, so files created meanwhile are included.
-                    paths = await Task.Run(() => deletion.CollectArtifacts(threadId)).ConfigureAwait(false);
+                    paths = await Task.Run(() => deletion.CapturePaths(threadId)).ConfigureAwait(false);
                     await Task.Run(() => paths.AddRange(deletion.CollectPathsFromDatabase(threadId, paths))).ConfigureAwait(false);
                     var absent = prepare.ContainsKey("absent") && Convert.ToBoolean(prepare["absent"]);
 
@@ -1102,7 +1101,7 @@ namespace CodexLauncher
                     // reports nativeDeleted as true.
                     nativeDeleted = true;
                     step = "清理本地记录和备份";
-                    await Task.Run(() => deletion.DeleteFiles(paths)).ConfigureAwait(false);
+                    await Task.Run(() => { deletion.MarkDeleted(threadId, paths); deletion.PurgeLive(new HashSet<string>(new[] { threadId }, StringComparer.OrdinalIgnoreCase), true); }).ConfigureAwait(false);
                     var cleanupOk = false;
                     step = "核验清理结果";
                     // Checks up to three times, 250 ms apart (about 750 ms in total), and counts
@@ -1111,11 +1110,11 @@ namespace CodexLauncher
                     for (var attempt = 0; attempt < 3; attempt += 1) {
                         await Task.Delay(250).ConfigureAwait(false);
                         var remaining = await Task.Run(() => deletion.CollectPathsFromDatabase(threadId, paths).Count +
-                            deletion.CollectArtifacts(threadId).Count((p) => !paths.Contains(p))).ConfigureAwait(false);
+                            deletion.CapturePaths(threadId).Count((p) => !paths.Contains(p))).ConfigureAwait(false);
                         if (remaining == 0) { cleanupOk = true; break; }
                     }
                     if (!cleanupOk) throw new IOException("记录仍在写入，请稍后重试清理。");
-                    await Task.Run(() => deletion.Checkpoint()).ConfigureAwait(false);
+                    await Task.Run(() => deletion.MarkCompleted(threadId)).ConfigureAwait(false);
                 } finally { if (lease != null) lease.Dispose(); }
                 var markJs = "window.__codexLauncherThreadDeleteV2 && window.__codexLauncherThreadDeleteV2.markDeleted(" + _json.Serialize(threadId) + ");";
                 var clients = AdditionalPageClients().Concat(new[] { _client }).Where((p) => p != null).Distinct();

@@ -11,6 +11,7 @@ using System.Web.Script.Serialization;
 namespace CodexLauncher {
     internal sealed class ConversationDeletionService {
         private const string LedgerName = ".codexlink-deleted-threads.json";
+        private const string LeaseName = ".codexlink-operation.lock";
         private static readonly string[] DataDirectories = new[] { "sessions", "archived_sessions", "attachments", "generated_images", "browser/sessions", "thread-writer-locks", "computer-use-turn-ended" };
         private static readonly string[] BackupDirectories = new[] { "backups", "history_sync_backups", "manual_repair_backups", "backups_state", "backups-hi-codex-manager", "backups-provider-unify", "rollout-migrations" };
         private readonly CodexHomePath _homePath;
@@ -53,26 +54,7 @@ namespace CodexLauncher {
 
         internal List<string> CapturePaths(string id, bool includeAssets = true) {
             id = NormalizeId(id);
-            var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var db in LiveDatabases()) {
-                var tables = SqliteNative.QueryStrings(db, "SELECT name FROM sqlite_master WHERE type='table';");
-                // Only the "threads" table is checked, and only if it has both id and rollout_path
-                // columns.
-                foreach (var table in tables.Where(t => t == "threads")) {
-                    var columns = Columns(db, table);
-                    if (!columns.Contains("rollout_path") || !columns.Contains("id")) continue;
-                    foreach (var path in SqliteNative.QueryStrings(db, "SELECT rollout_path FROM threads WHERE id=" + Literal(id) + ";")) {
-                        if (string.IsNullOrWhiteSpace(path)) continue;
-                        string full = _homePath.ResolveStoredPath(path);
-                        // A stored rollout path outside the data folders stops the capture instead
-                        // of being skipped.
-                        if (!IsDataPath(full)) throw new InvalidDataException("会话文件路径不在 Codex 管理的记录目录内。");
-                        EnsureSafe(full, _home);
-                        ValidateRolloutOwner(full, new HashSet<string>(new[] { id }, StringComparer.OrdinalIgnoreCase), _home);
-                        paths.Add(Relative(full));
-                    }
-                }
-            }
+            var paths = new HashSet<string>(CollectPathsFromDatabase(id, new List<string>()), StringComparer.OrdinalIgnoreCase);
             var ledger = ReadLedger();
             object item;
             if (ledger.TryGetValue(id, out item)) {
@@ -113,6 +95,36 @@ namespace CodexLauncher {
             foreach (var relative in candidateAssets) if (!shared.Contains(relative)) paths.Add(relative);
             // A shared asset is removed even if an earlier ledger entry listed it.
             paths.RemoveWhere(path => shared.Contains(path));
+            return paths.ToList();
+        }
+
+        /// <summary>
+        /// The thread's rollout paths that the live databases record, as paths relative to the
+        /// home, less those already in known.
+        /// </summary>
+        internal List<string> CollectPathsFromDatabase(string id, List<string> known) {
+            id = NormalizeId(id);
+            var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var db in LiveDatabases()) {
+                var tables = SqliteNative.QueryStrings(db, "SELECT name FROM sqlite_master WHERE type='table';");
+                // Only the "threads" table is checked, and only if it has both id and rollout_path
+                // columns.
+                foreach (var table in tables.Where(t => t == "threads")) {
+                    var columns = Columns(db, table);
+                    if (!columns.Contains("rollout_path") || !columns.Contains("id")) continue;
+                    foreach (var path in SqliteNative.QueryStrings(db, "SELECT rollout_path FROM threads WHERE id=" + Literal(id) + ";")) {
+                        if (string.IsNullOrWhiteSpace(path)) continue;
+                        string full = _homePath.ResolveStoredPath(path);
+                        // A stored rollout path outside the data folders stops the capture instead
+                        // of being skipped.
+                        if (!IsDataPath(full)) throw new InvalidDataException("会话文件路径不在 Codex 管理的记录目录内。");
+                        EnsureSafe(full, _home);
+                        ValidateRolloutOwner(full, new HashSet<string>(new[] { id }, StringComparer.OrdinalIgnoreCase), _home);
+                        paths.Add(Relative(full));
+                    }
+                }
+            }
+            paths.ExceptWith(known);
             return paths.ToList();
         }
 
@@ -642,13 +654,31 @@ namespace CodexLauncher {
             // from the bottom up.
             if (Directory.GetFileSystemEntries(directory).Length == 0) Directory.Delete(directory);
         }
-    
 
-        internal ConversationOperationLease TryAcquireOperation() { throw new NotImplementedException(); }
-        internal void PrepareActiveFiles(string id, List<string> paths) { throw new NotImplementedException(); }
-        internal List<string> CollectArtifacts(string id) { throw new NotImplementedException(); }
-        internal List<string> CollectPathsFromDatabase(string id, List<string> known) { throw new NotImplementedException(); }
-        internal void DeleteFiles(List<string> paths) { throw new NotImplementedException(); }
-        internal void Checkpoint() { throw new NotImplementedException(); }
-}
+        /// <summary>
+        /// Only one deletion runs on a Codex home at a time, across processes. A second attempt
+        /// fails with the sharing or lock violation while the lease is held.
+        /// </summary>
+        internal ConversationOperationLease TryAcquireOperation() {
+            string file = Path.Combine(_home, LeaseName);
+            EnsureSafe(file, _home);
+            return new ConversationOperationLease(file);
+        }
+    }
+
+    /// <summary>
+    /// Holds the home's lock file open without sharing until disposed. Windows refuses any other
+    /// open of it; the one-byte lock does the same for other processes under Mono, whose share
+    /// modes hold only within one process.
+    /// </summary>
+    internal sealed class ConversationOperationLease : IDisposable {
+        private readonly FileStream _stream;
+
+        internal ConversationOperationLease(string path) {
+            _stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            try { _stream.Lock(0, 1); } catch { _stream.Dispose(); throw; }
+        }
+
+        public void Dispose() { _stream.Dispose(); }
+    }
 }
