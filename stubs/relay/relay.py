@@ -195,7 +195,10 @@ class Handler(BaseHTTPRequestHandler):
                 raise Fail("令牌名称不能为空")
             token_id = STATE["next_token"]
             STATE["next_token"] += 1
-            t = {"id": token_id, "user_id": u["id"], "key": secrets.token_urlsafe(36), "status": 1,
+            key = secrets.token_urlsafe(36)
+            while key[:2].lower() == "sk":  # the client writes keys as "sk-" + key; keep that reversible
+                key = secrets.token_urlsafe(36)
+            t = {"id": token_id, "user_id": u["id"], "key": key, "status": 1,
                  "expired_time": -1, "remain_quota": 0, "unlimited_quota": False, "model_limits_enabled": False,
                  "model_limits": "", "allow_ips": "", "group": "default", "cross_group_retry": False,
                  "created_time": int(time.time()), "used_quota": 0}
