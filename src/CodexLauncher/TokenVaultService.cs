@@ -1056,7 +1056,7 @@ namespace CodexLauncher
             {
                 return false;
             }
-            string host = (uri.Host ?? "").Trim().ToLowerInvariant();
+            string host = (uri.DnsSafeHost ?? "").Trim().ToLowerInvariant();
             return host != "localhost" && host != "127.0.0.1" && host != "::1";
         }
 
