@@ -1150,10 +1150,25 @@ namespace CodexLauncher
             return new JavaScriptSerializer().Serialize(value ?? "");
         }
 
-        /// <summary>Refreshes the page bridge in the primary page and the additional pages.</summary>
-        private Task WriteConnectionScriptAsync()
+        /// <summary>
+        /// Refreshes the page bridge in the primary page and the additional pages: a document
+        /// loaded before the overlay was registered for new documents (or one whose overlay was
+        /// lost) gets the overlay script evaluated now. The script then calls the binding itself.
+        /// </summary>
+        private async Task WriteConnectionScriptAsync()
         {
-            throw new NotImplementedException();
+            var script = _injectScript;
+            if (string.IsNullOrEmpty(script)) return;
+            var source = "if(!window.__codexLinkForceMount){" + script + "\n}";
+            var targets = new List<CdpClient>();
+            var primary = _client;
+            if (primary != null) targets.Add(primary);
+            targets.AddRange(AdditionalPageClients());
+            foreach (var item in targets)
+            {
+                if (item == null || item.IsClosed) continue;
+                await item.EvaluateAsync(source, null, CancellationToken.None, 8000).ConfigureAwait(false);
+            }
         }
 }
 }
