@@ -149,6 +149,7 @@ namespace CodexLauncher
             var sw = new Stopwatch();
             while (!token.IsCancellationRequested)
             {
+                sw.Restart();
                 var current = _client;
                 bool healthy = false;
                 if (current != null)
@@ -170,7 +171,6 @@ namespace CodexLauncher
 
                 if (_client == null)
                 {
-                    sw.Restart();
                     try
                     {
                         string pageWs;
@@ -246,9 +246,8 @@ namespace CodexLauncher
                     }
                 }
 
-                // The stopwatch restarts only on connect attempts, so after a connect the next
-                // pass waits the remainder of 400 ms, and on the refresh branch the elapsed time
-                // keeps growing and the wait drops to 0.
+                // The stopwatch restarts with each pass, so a pass starts at most every 400 ms
+                // whether it connected or refreshed the bridge.
                 var elapsed = (int)sw.ElapsedMilliseconds;
                 int wait = 400 - elapsed;
                 if (wait < 0) wait = 0;
@@ -331,10 +330,11 @@ namespace CodexLauncher
                             client.OnBindingCalled = OnBindingCalled;
                             client.OnNetworkEvent = OnNetworkEvent;
                             await InitializePageAsync(client, false, token).ConfigureAwait(false);
-                            lock (_additionalPageGate) { _additionalPages[websocket] = client; }
-                            // Cleared after the client is stored in the dictionary so the catch
-                            // block below does not dispose a client the dictionary now owns.
-                            client = null;
+                            // The primary loop may have taken this page while it was being
+                            // initialized; then this second socket is dropped, checked under the
+                            // gate that the primary's RemoveAdditionalPage also takes.
+                            lock (_additionalPageGate) { if (!string.Equals(websocket, _primaryPageWs, StringComparison.Ordinal)) { _additionalPages[websocket] = client; client = null; } }
+                            if (client != null) { client.Dispose(); continue; }
                             // The client passed here is null, so this call returns without queuing
                             // a refresh.
                             QueueOverlayBalanceRefresh(null);

@@ -45,8 +45,15 @@ namespace App.Tests
             if (Port == 0) { Dispose(); throw new TimeoutException("chromium did not start"); }
         }
 
-        /// <summary>A test's own DevTools connection to the stand-in page.</summary>
+        /// <summary>A test's own DevTools connection to the stand-in page, once the page has loaded.</summary>
         public async Task<CdpClient> ConnectPageAsync()
+        {
+            var client = await ConnectAsync();
+            await WaitForAsync(client, "document.readyState", "complete");
+            return client;
+        }
+
+        private async Task<CdpClient> ConnectAsync()
         {
             using (var http = new HttpClient())
             {

@@ -59,6 +59,7 @@ namespace App.Tests
         public async Task CodexOverlayConnectsShowsBalanceAndContextFromSessionFile()
         {
             using (var chrome = new ChromiumHost())
+            using (var page = await chrome.ConnectPageAsync())
             {
                 var service = Codex(Account());
                 await service.StartAsync(chrome.Port);
@@ -66,16 +67,17 @@ namespace App.Tests
                 {
                     Assert.True(await service.WaitUntilReadyAsync(15000), service.LastConnectionError);
                     Assert.Equal("已连接", service.Status);
-                    using (var page = await chrome.ConnectPageAsync())
-                    {
-                        await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-balance')?.textContent", "余额 $--");
-                        // read-context for the open thread: 30000 of 200000 tokens used.
-                        var context = await WaitForAsync(page, "[...document.querySelectorAll('#codex-link-overlay .codex-link-context')].map(n => n.textContent + '|' + n.title)", "上下文剩余 85%");
-                        Assert.Contains("30,000 / 200,000", context);
-                        // Another thread without a session file reads as pending.
-                        await ValueAsync(page, "document.querySelector('[data-thread-id=\"" + Other + "\"]').click()");
-                        await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-context').textContent", "上下文 --");
-                    }
+                    await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-balance')?.textContent", "余额 $--");
+                    // read-context for the open thread: 30000 of 200000 tokens used.
+                    var context = await WaitForAsync(page, "[...document.querySelectorAll('#codex-link-overlay .codex-link-context')].map(n => n.textContent + '|' + n.title)", "上下文剩余 85%");
+                    Assert.Contains("30,000 / 200,000", context);
+                    // Another thread without a session file reads as pending, and the page's one
+                    // request gets one answer (the page is not driven through two sockets).
+                    await ValueAsync(page, "(f => { window.answers = 0; window.__codexLinkResponse = r => { window.answers++; f(r); }; })(window.__codexLinkResponse)");
+                    await ValueAsync(page, "document.querySelector('[data-thread-id=\"" + Other + "\"]').click()");
+                    await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-context').textContent", "上下文 --");
+                    await Task.Delay(300);
+                    Assert.Equal("1", await ValueAsync(page, "window.answers"));
                 }
                 finally { await service.StopAsync(); }
                 Assert.Equal("未连接", service.Status);
@@ -86,26 +88,24 @@ namespace App.Tests
         public async Task CodexDeleteButtonRemovesTheThreadFromTheDesktopWorker()
         {
             using (var chrome = new ChromiumHost())
+            using (var page = await chrome.ConnectPageAsync())
             {
                 var service = Codex(Account());
                 await service.StartAsync(chrome.Port);
                 try
                 {
                     Assert.True(await service.WaitUntilReadyAsync(15000), service.LastConnectionError);
-                    using (var page = await chrome.ConnectPageAsync())
-                    {
-                        string button = "document.querySelector('[data-thread-id=\"" + Other + "\"] .codex-link-delete')";
-                        await WaitForAsync(page, button + "?.textContent", "删除");
-                        // The first click only asks for confirmation.
-                        await ValueAsync(page, button + ".click()");
-                        Assert.Contains(Other, await ValueAsync(page, ThreadList));
-                        await ValueAsync(page, button + ".click()");
-                        await WaitForAsync(page, "document.querySelectorAll('[data-app-action-sidebar-thread-row]').length", "2");
-                        var list = await ValueAsync(page, ThreadList);
-                        Assert.DoesNotContain(Other, list);
-                        Assert.Contains(Thread, list);
-                        Assert.Contains("404", await ValueAsync(page, "window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',method:'DELETE',url:'/threads/" + AvatarProtocol.EncodeThreadId(Other) + "'}).then(r => r.status)"));
-                    }
+                    string button = "document.querySelector('[data-thread-id=\"" + Other + "\"] .codex-link-delete')";
+                    await WaitForAsync(page, button + "?.textContent", "删除");
+                    // The first click only asks for confirmation.
+                    await ValueAsync(page, button + ".click()");
+                    Assert.Contains(Other, await ValueAsync(page, ThreadList));
+                    await ValueAsync(page, button + ".click()");
+                    await WaitForAsync(page, "document.querySelectorAll('[data-app-action-sidebar-thread-row]').length", "2");
+                    var list = await ValueAsync(page, ThreadList);
+                    Assert.DoesNotContain(Other, list);
+                    Assert.Contains(Thread, list);
+                    Assert.Contains("404", await ValueAsync(page, "window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',method:'DELETE',url:'/threads/" + AvatarProtocol.EncodeThreadId(Other) + "'}).then(r => r.status)"));
                 }
                 finally { await service.StopAsync(); }
             }
@@ -115,25 +115,23 @@ namespace App.Tests
         public async Task ClaudeOverlayShowsBadgeAndAnswersBalanceAndContext()
         {
             using (var chrome = new ChromiumHost("?app=claude"))
+            using (var page = await chrome.ConnectPageAsync())
             {
                 var service = new ClaudeLauncher.CdpInjectorService(Account(), (text, kind) => { lock (_log) _log.Add(text); });
                 service.SetInjectScript(Script("claude"));
                 await service.StartAsync(chrome.Port);
                 try
                 {
-                    using (var page = await chrome.ConnectPageAsync())
-                    {
-                        await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-balance')?.textContent", "余额 $--");
-                        await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-context')?.textContent", "上下文剩余 85%");
-                        Func<string, string> ask = path => "new Promise(r => { window.__codexLauncherPending['" + path + "'] = r; window.__codexLauncherBridge(JSON.stringify({id:'" + path + "',path:'" + path + "',payload:{threadId:'" + Thread + "'}})); })";
-                        var balance = await ValueAsync(page, ask("/balance/get"));
-                        Assert.Contains("\"loggedIn\":false", balance);
-                        Assert.Contains("\"balanceText\":\"$--\"", balance);
-                        var context = await ValueAsync(page, ask("/context/get"));
-                        Assert.Contains("\"usedTokens\":30000", context);
-                        Assert.Contains("\"contextWindow\":200000", context);
-                        Assert.Contains("unknown_path", await ValueAsync(page, ask("/nothing")));
-                    }
+                    await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-balance')?.textContent", "余额 $--");
+                    await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-context')?.textContent", "上下文剩余 85%");
+                    Func<string, string> ask = path => "new Promise(r => { window.__codexLauncherPending['" + path + "'] = r; window.__codexLauncherBridge(JSON.stringify({id:'" + path + "',path:'" + path + "',payload:{threadId:'" + Thread + "'}})); })";
+                    var balance = await ValueAsync(page, ask("/balance/get"));
+                    Assert.Contains("\"loggedIn\":false", balance);
+                    Assert.Contains("\"balanceText\":\"$--\"", balance);
+                    var context = await ValueAsync(page, ask("/context/get"));
+                    Assert.Contains("\"usedTokens\":30000", context);
+                    Assert.Contains("\"contextWindow\":200000", context);
+                    Assert.Contains("unknown_path", await ValueAsync(page, ask("/nothing")));
                 }
                 finally { await service.StopAsync(); }
             }
