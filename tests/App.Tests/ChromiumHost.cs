@@ -20,10 +20,7 @@ namespace App.Tests
 
         public ChromiumHost(string query = "")
         {
-            string dir = AppContext.BaseDirectory;
-            while (dir != null && !File.Exists(Path.Combine(dir, "stubs", "desktop", "index.html"))) dir = Path.GetDirectoryName(dir);
-            if (dir == null) throw new FileNotFoundException("stubs/desktop/index.html");
-            string page = new Uri(Path.Combine(dir, "stubs", "desktop", "index.html")).AbsoluteUri + query;
+            string page = new Uri(Path.Combine(RelayStub.RepoRoot, "stubs", "desktop", "index.html")).AbsoluteUri + query;
             Directory.CreateDirectory(_profile);
             // Port 0: Chromium takes a free port and writes it to DevToolsActivePort.
             _process = Process.Start(new ProcessStartInfo("/usr/bin/chromium",

@@ -60,14 +60,20 @@ namespace App.Tests
         {
             using (var chrome = new ChromiumHost())
             using (var page = await chrome.ConnectPageAsync())
+            using (var relay = new RelayStub())
             {
-                var service = Codex(Account());
+                var account = Account();
+                var service = Codex(account);
                 await service.StartAsync(chrome.Port);
                 try
                 {
                     Assert.True(await service.WaitUntilReadyAsync(15000), service.LastConnectionError);
                     Assert.Equal("已连接", service.Status);
-                    await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-balance')?.textContent", "余额 $--");
+                    string balance = "document.querySelector('#codex-link-overlay .codex-link-balance')?.textContent";
+                    await WaitForAsync(page, balance, "余额 $--");
+                    // Logging in pushes the account's balance (quota 6170000 at 500000 per $1).
+                    await account.LoginAsync(relay.BaseUrl, "demo", "demo-pass");
+                    await WaitForAsync(page, balance, "余额 $12.34");
                     // read-context for the open thread: 30000 of 200000 tokens used.
                     var context = await WaitForAsync(page, "[...document.querySelectorAll('#codex-link-overlay .codex-link-context')].map(n => n.textContent + '|' + n.title)", "上下文剩余 85%");
                     Assert.Contains("30,000 / 200,000", context);
@@ -116,18 +122,21 @@ namespace App.Tests
         {
             using (var chrome = new ChromiumHost("?app=claude"))
             using (var page = await chrome.ConnectPageAsync())
+            using (var relay = new RelayStub())
             {
-                var service = new ClaudeLauncher.CdpInjectorService(Account(), (text, kind) => { lock (_log) _log.Add(text); });
+                var account = Account();
+                await account.LoginAsync(relay.BaseUrl, "demo", "demo-pass");
+                var service = new ClaudeLauncher.CdpInjectorService(account, (text, kind) => { lock (_log) _log.Add(text); });
                 service.SetInjectScript(Script("claude"));
                 await service.StartAsync(chrome.Port);
                 try
                 {
-                    await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-balance')?.textContent", "余额 $--");
+                    await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-balance')?.textContent", "余额 $12.34");
                     await WaitForAsync(page, "document.querySelector('#codex-launcher-balance-overlay .codex-launcher-context')?.textContent", "上下文剩余 85%");
                     Func<string, string> ask = path => "new Promise(r => { window.__codexLauncherPending['" + path + "'] = r; window.__codexLauncherBridge(JSON.stringify({id:'" + path + "',path:'" + path + "',payload:{threadId:'" + Thread + "'}})); })";
                     var balance = await ValueAsync(page, ask("/balance/get"));
-                    Assert.Contains("\"loggedIn\":false", balance);
-                    Assert.Contains("\"balanceText\":\"$--\"", balance);
+                    Assert.Contains("\"loggedIn\":true", balance);
+                    Assert.Contains("\"balanceText\":\"$12.34\"", balance);
                     var context = await ValueAsync(page, ask("/context/get"));
                     Assert.Contains("\"usedTokens\":30000", context);
                     Assert.Contains("\"contextWindow\":200000", context);
