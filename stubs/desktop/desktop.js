@@ -42,6 +42,7 @@
     var match = /^\/threads\/([^\/]+)$/.exec(path);
     if (!match) return respond(404, { error: 'not-found' });
     var id = threadId(match[1]), index = indexOf(id);
+    if (index < 0 && method === 'DELETE' && deleted[id]) return respond(204, null); // deleting again succeeds again
     if (index < 0 && (method === 'GET' || method === 'DELETE')) return respond(404, { error: deleted[id] ? 'thread-deleted' : 'thread-not-found' });
     if (method === 'GET') return respond(200, { thread: threads[index] });
     if (method === 'DELETE') {

@@ -111,9 +111,31 @@ namespace App.Tests
                     var list = await ValueAsync(page, ThreadList);
                     Assert.DoesNotContain(Other, list);
                     Assert.Contains(Thread, list);
-                    Assert.Contains("404", await ValueAsync(page, "window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',method:'DELETE',url:'/threads/" + AvatarProtocol.EncodeThreadId(Other) + "'}).then(r => r.status)"));
+                    Assert.Contains("404", await ValueAsync(page, "window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',method:'GET',url:'/threads/" + AvatarProtocol.EncodeThreadId(Other) + "'}).then(r => r.status)"));
                 }
                 finally { await service.StopAsync(); }
+            }
+        }
+
+        [Fact]
+        public async Task DeleteNativeThreadRemovesTheWorkerThreadAndItsLocalRecords()
+        {
+            string rollout = Path.Combine(Environment.GetEnvironmentVariable("CODEXLINK_TEST_CODEX_HOME"), "sessions", "2026", "01", "02", "rollout-2026-01-02T11-00-00-" + Other + ".jsonl");
+            File.WriteAllText(rollout, "{\"type\":\"session_meta\",\"payload\":{\"id\":\"" + Other + "\"}}\n");
+            using (var chrome = new ChromiumHost())
+            using (var page = await chrome.ConnectPageAsync())
+            {
+                // The page's execution context id, as the binding call reports it.
+                var context = new TaskCompletionSource<int>();
+                page.OnBindingCalled = (client, name, payload, id) => context.TrySetResult(id);
+                await page.SendAsync("Runtime.addBinding", new Dictionary<string, object> { ["name"] = CdpClient.BindingName }, 5000);
+                await ValueAsync(page, "window." + CdpClient.BindingName + "('')");
+                var result = await Codex(Account()).DeleteNativeThreadAsync(page, await context.Task, Other);
+                Assert.True((bool)result["ok"], Convert.ToString(result.ContainsKey("error") ? result["error"] : null));
+                Assert.False(File.Exists(rollout));
+                var list = await ValueAsync(page, ThreadList);
+                Assert.DoesNotContain(Other, list);
+                Assert.Contains(Thread, list);
             }
         }
 
