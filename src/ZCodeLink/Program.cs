@@ -159,6 +159,24 @@ namespace ZCodeLink
         public int DebugPort = 9230;
         public bool RememberPassword = true;
         public double QuotaPerUnit = 500000;
+
+        /// <summary>
+        /// Reads one profile's settings.json; a missing or unreadable file gives the defaults.
+        /// </summary>
+        public static LauncherSettings Load(string path)
+        {
+            try
+            {
+                if (File.Exists(path)) return new JavaScriptSerializer().Deserialize<LauncherSettings>(File.ReadAllText(path, Encoding.UTF8)) ?? new LauncherSettings();
+            }
+            catch { }
+            return new LauncherSettings();
+        }
+
+        public void Save(string path)
+        {
+            File.WriteAllText(path, new JavaScriptSerializer().Serialize(this), Encoding.UTF8);
+        }
     }
 
     internal sealed class AccountService : CodexLauncher.AccountService

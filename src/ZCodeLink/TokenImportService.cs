@@ -29,10 +29,10 @@ namespace ZCodeLink {
         private const string DefaultModel = "gpt-5.6-sol";
         private const string DefaultReasoningEffort = "high";
 
-        private readonly AccountService _account;
+        private readonly CodexLauncher.AccountService _account;
         private readonly Action<string, string> _log;
 
-        public TokenImportService(AccountService account, Action<string, string> log) {
+        public TokenImportService(CodexLauncher.AccountService account, Action<string, string> log) {
             _account = account;
             _log = log;
         }
