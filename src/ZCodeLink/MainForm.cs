@@ -70,7 +70,7 @@ namespace ZCodeLink
                     ZCodeConfig.Write(ZCodeConfig.ConfigPath, tokens);
                     return "已将 " + tokens.Count + " 个 API 写入 ZCode，重启 ZCode 后生效。";
                 case "install":
-                    string target = Path.Combine(AppPaths.Root, "downloads", "ZCode-Setup.exe");
+                    string target = Path.Combine(AILink.Paths.ProfileLocal("zcode"), "downloads", "ZCode-Setup.exe");
                     if (File.Exists(target)) File.Delete(target);
                     using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) })
                         await new ZCodeInstallerDownloader(http, progress => Send(new { type = "progress", received = progress.Received, total = progress.Total }), text => Log(text, "info")).DownloadAsync(target, Stopping);
