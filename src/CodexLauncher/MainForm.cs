@@ -21,9 +21,9 @@ namespace CodexLauncher
     }
 
     /// <summary>
-    /// The Codex page's jobs: the token vault (view, select profile, official mode), Codex
+    /// The Codex page's jobs: the token vault (view, import, select profile, official mode), Codex
     /// started with its configuration applied and the overlay injected, and the video link.
-    /// Own messages: select-profile (id), official-mode (enabled), video; the page also handles
+    /// Own messages: import, reset-import, select-profile (id), official-mode (enabled), video; the page also handles
     /// navigate-topup from the shell.
     /// </summary>
     internal sealed class CodexPage : AILink.ModulePage
@@ -37,7 +37,8 @@ namespace CodexLauncher
         {
             try { _vault.Initialize(); }
             catch (Exception error) { AILink.Diagnostics.Record("codex-vault", error); }
-            _injector = new CdpInjectorService(account, Log);
+            // The injector's connection diagnostics carry no level and stay off the page.
+            _injector = new CdpInjectorService(account, (text, level) => { if (level.Length > 0) Log(text, level); });
             _injector.StatusChanged += status => Send(new { type = "overlay", status });
         }
 
@@ -52,6 +53,13 @@ namespace CodexLauncher
         {
             switch (type)
             {
+                case "import":
+                case "reset-import":
+                    // The account's tokens fill the vault; applying them is left to select-profile and start.
+                    List<Dictionary<string, object>> tokens = await new ZCodeLink.TokenImportService(Account, Log).ImportAsync();
+                    if (type == "import") _vault.UpsertManagedProfiles(tokens, Convert.ToString(tokens[0]["endpoint"]));
+                    else _vault.ReplaceWithManagedProfiles(tokens, Convert.ToString(tokens[0]["endpoint"]));
+                    return (type == "import" ? "已导入 " : "已清除并重新导入 ") + tokens.Count + " 个 API 令牌。";
                 case "select-profile":
                     await ApplyAsync(before => _vault.SelectProfileAsync(Text(message, "id"), before));
                     return "已切换 API 配置。";

@@ -54,28 +54,36 @@ public sealed class ModuleFormTests : IDisposable
     }
 
     [Fact]
-    public async Task CodexPageSelectsProfileTopsUpAndPassesWindowActions()
+    public async Task CodexPageImportsSelectsProfileTopsUpAndPassesWindowActions()
     {
-        var account = await LoginAsync();
-        await account.RequestJsonAsync("POST", "/api/token/", new { name = "GPT-PLUS-1", group = "default" });
-        var token = ((object[])(await account.RequestJsonAsync("GET", "/api/token/?p=1&page_size=100"))["items"]).Cast<Dictionary<string, object>>().Single();
-        string key = (string)(await account.RequestJsonAsync("POST", "/api/token/" + token["id"] + "/key"))["key"];
-        new CodexLauncher.TokenVaultService().UpsertManagedProfiles(new List<Dictionary<string, object>> { new Dictionary<string, object> { { "name", "GPT-PLUS-1" }, { "key", key } } }, _relay.BaseUrl + "/v1");
+        var account = new CodexLauncher.AccountService(Path.Combine(_root, "session.dat"), false);
         var page = Page(new CodexLauncher.CodexPage(account));
-
         await page.HandleMessageAsync("{\"type\":\"ready\"}");
         Assert.True(page.Ready);
-        var vault = (Dictionary<string, object>)LastState()["vault"];
-        string id = (string)((Dictionary<string, object>)((object[])vault["Profiles"])[0])["id"];
+        Assert.Equal("请先登录后再导入 API。", (await Send(page, new { type = "import" }))["message"]);
+
+        await account.LoginAsync(_relay.BaseUrl, "demo", "demo-pass");
+        var done = await Send(page, new { type = "import" });
+        Assert.True((bool)done["ok"], (string)done["message"]);
+        var profiles = ((object[])((Dictionary<string, object>)LastState()["vault"])["Profiles"]).Cast<Dictionary<string, object>>().ToArray();
+        Assert.Equal(ZCodeLink.TokenImportService.TokenTargets.Select(target => target[0]).OrderBy(name => name), profiles.Select(profile => (string)profile["name"]).OrderBy(name => name));
+        string id = (string)profiles[0]["id"];
 
         Assert.True((bool)(await Send(page, new { type = "select-profile", id }))["ok"]);
         string config = File.ReadAllText(Path.Combine(_root, "homes", "codex", "config.toml"));
         Assert.Contains("model_provider = \"custom\"", config);
         Assert.Contains("base_url = \"" + _relay.BaseUrl + "/v1\"", config);
         Assert.Equal(id, ((Dictionary<string, object>)LastState()["vault"])["CurrentId"]);
+        var token = ((object[])(await account.RequestJsonAsync("GET", "/api/token/?p=1&page_size=100"))["items"]).Cast<Dictionary<string, object>>().Single(item => (string)item["name"] == (string)profiles[0]["name"]);
+        Assert.Contains((string)(await account.RequestJsonAsync("POST", "/api/token/" + token["id"] + "/key"))["key"], File.ReadAllText(Path.Combine(_root, "homes", "codex", "auth.json")));
+
+        Assert.True((bool)(await Send(page, new { type = "reset-import" }))["ok"]);
+        Assert.Equal(profiles.Select(profile => profile["id"]), new CodexLauncher.TokenVaultService().GetView().Profiles.Select(profile => profile.id));
 
         Assert.True((bool)(await Send(page, new { type = "official-mode", enabled = true }))["ok"]);
         Assert.Contains("model_provider = \"openai\"", File.ReadAllText(Path.Combine(_root, "homes", "codex", "config.toml")));
+        Assert.True((bool)(await Send(page, new { type = "official-mode", enabled = false }))["ok"]);
+        Assert.Contains("model_provider = \"custom\"", File.ReadAllText(Path.Combine(_root, "homes", "codex", "config.toml")));
 
         string[] checkout = null;
         page.ShowCheckout = (url, body) => { checkout = new[] { url, body }; return Task.CompletedTask; };

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using Xunit;
 using CodexLauncher;
 using static App.Tests.ChromiumHost;
@@ -130,8 +133,22 @@ namespace App.Tests
                 page.OnBindingCalled = (client, name, payload, id) => context.TrySetResult(id);
                 await page.SendAsync("Runtime.addBinding", new Dictionary<string, object> { ["name"] = CdpClient.BindingName }, 5000);
                 await ValueAsync(page, "window." + CdpClient.BindingName + "('')");
-                var result = await Codex(Account()).DeleteNativeThreadAsync(page, await context.Task, Other);
+                // The Codex page's own injector, connected: its diagnostics (no level) stay off the page, its user lines reach it.
+                var logs = new List<Dictionary<string, object>>();
+                var codexPage = new CodexPage(Account()) { Post = json => { var message = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(json); if ((string)message["type"] == "log") lock (logs) logs.Add(message); } };
+                var service = (CodexLauncher.CdpInjectorService)typeof(CodexPage).GetField("_injector", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(codexPage);
+                service.SetInjectScript(Script("codex"));
+                await service.StartAsync(chrome.Port);
+                Dictionary<string, object> result;
+                try
+                {
+                    Assert.True(await service.WaitUntilReadyAsync(15000), service.LastConnectionError);
+                    await Task.Delay(1000); // a connected pass every 400 ms logs its bridge refresh
+                    result = await service.DeleteNativeThreadAsync(page, await context.Task, Other);
+                }
+                finally { await service.StopAsync(); }
                 Assert.True((bool)result["ok"], Convert.ToString(result.ContainsKey("error") ? result["error"] : null));
+                lock (logs) Assert.Equal(new[] { "ok:对话记录已永久删除并完成本地清理。" }, logs.Select(log => log["level"] + ":" + log["text"]));
                 Assert.False(File.Exists(rollout));
                 var list = await ValueAsync(page, ThreadList);
                 Assert.DoesNotContain(Other, list);

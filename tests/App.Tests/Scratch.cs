@@ -6,7 +6,7 @@ namespace App.Tests;
 /// <summary>A fresh temp folder per test, removed afterwards.</summary>
 public abstract class Scratch : IDisposable
 {
-    protected readonly string Root = Path.Combine(Path.GetTempPath(), "issue2-" + Guid.NewGuid().ToString("N"));
+    protected readonly string Root = Path.Combine(Path.GetTempPath(), "app-tests-" + Guid.NewGuid().ToString("N"));
 
     protected Scratch() { Directory.CreateDirectory(Root); }
 
