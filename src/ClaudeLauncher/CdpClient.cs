@@ -65,8 +65,12 @@ namespace ClaudeLauncher
                 // Sends are serialized under the gate because ClientWebSocket allows only one
                 // outstanding send at a time; concurrent callers would otherwise fault. The gate
                 // is also the lock for _pending.
-                _ws.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, CancellationToken.None)
-                   .GetAwaiter().GetResult();
+                try
+                {
+                    _ws.SendAsync(new ArraySegment<byte>(buf), WebSocketMessageType.Text, true, CancellationToken.None)
+                       .GetAwaiter().GetResult();
+                }
+                catch { _pending.Remove(id); throw; }
             }
             // Task.Delay keeps running after a reply wins; the timer is only left to expire. The
             // timeout counts from after the send, so a slow send adds to the wait.
@@ -116,7 +120,8 @@ namespace ClaudeLauncher
                         } while (!result.EndOfMessage);
 
                         string text = Encoding.UTF8.GetString(sb.ToArray());
-                        HandleMessage(text);
+                        // A handler that throws loses only its own message; the loop reads on.
+                        try { HandleMessage(text); } catch { }
                     }
                 }
             }
@@ -181,6 +186,7 @@ namespace ClaudeLauncher
             // Dispose.
             try { if (_cts != null) _cts.Cancel(); } catch { }
             try { if (_ws != null) _ws.Dispose(); } catch { }
+            try { if (_cts != null) _cts.Dispose(); } catch { }
         }
     }
 }

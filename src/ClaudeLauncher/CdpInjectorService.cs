@@ -59,8 +59,9 @@ namespace ClaudeLauncher
             await StopAsync().ConfigureAwait(false);
             _port = port;
             _loopCts = new CancellationTokenSource();
+            var loopToken = _loopCts.Token;
             SetStatus("等待 DevTools");
-            _loopTask = Task.Run(() => MaintainLoop(_loopCts.Token));
+            _loopTask = Task.Run(() => MaintainLoop(loopToken));
         }
 
         public async Task StopAsync()
@@ -389,7 +390,9 @@ namespace ClaudeLauncher
                 // they are tried again on a later poll.
                 if (!hasRealTokens && (costText == "结算中…" || string.IsNullOrEmpty(costText))) continue;
 
-                _pushedLogIds.Add(logId);
+                // A still pending cost is shown but not recorded, so the settled cost follows on a later poll.
+                bool costReady = costText != "结算中…" && !string.IsNullOrEmpty(costText);
+                if (costReady) _pushedLogIds.Add(logId);
                 // 限制集合大小，防止长期增长
                 if (_pushedLogIds.Count > 200)
                 {
@@ -409,7 +412,7 @@ namespace ClaudeLauncher
                 {
                     { "costText", costText },
                     { "balanceText", balanceText },
-                    { "costReady", true },
+                    { "costReady", costReady },
                     // 带上 log id，前端可区分是哪一次请求
                     { "logId", logId }
                 };
@@ -459,9 +462,10 @@ namespace ClaudeLauncher
             {
                 string q = "\"" + v + "\"";
                 // Removing a quoted id together with its neighbouring comma keeps arrays valid:
-                // ["a","id"] becomes ["a"], and ["id"] becomes [].
-                s = s.Replace("," + q, "");
-                s = s.Replace(q + ",", "");
+                // ["a","id"] becomes ["a"], and ["id"] becomes []. Only array items go here; an id
+                // used as a key or a string value is left to the loop below.
+                s = Regex.Replace(s, "," + Regex.Escape(q) + "(?=\\s*[,\\]])", "");
+                s = Regex.Replace(s, "(?<=[\\[,]\\s*)" + Regex.Escape(q) + ",", "");
                 s = s.Replace("[" + q + "]", "[]");
             }
             // 处理以 threadId 为键名的各类值（粗略但足够：把包含 threadId 的整段键值删掉）

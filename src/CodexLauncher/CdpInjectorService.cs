@@ -452,6 +452,7 @@ namespace CodexLauncher
             if (Interlocked.CompareExchange(ref _balancePushActive, 1, 0) != 0) return;
             Task.Run(async () =>
             {
+                bool owned = true;
                 try
                 {
                     // Account/button refreshes publish adjacent token and balance changes.
@@ -463,13 +464,13 @@ namespace CodexLauncher
                     while (Interlocked.Exchange(ref _balanceChanges, 0) > 0)
                     {
                         Interlocked.Exchange(ref _balancePushActive, 0);
-                        if (Interlocked.CompareExchange(ref _balancePushActive, 1, 0) != 0) break;
+                        if (Interlocked.CompareExchange(ref _balancePushActive, 1, 0) != 0) { owned = false; break; }
                         await Task.Delay(25).ConfigureAwait(false);
                         await PushBalanceAsync(null).ConfigureAwait(false);
                     }
                 }
                 catch { }
-                finally { Interlocked.Exchange(ref _balancePushActive, 0); }
+                finally { if (owned) Interlocked.Exchange(ref _balancePushActive, 0); }
             });
         }
 
@@ -552,7 +553,8 @@ namespace CodexLauncher
                 var key=entry.Key+"|"+Convert.ToString(entry.Value["ts"]);
                 // Thread plus timestamp identifies an entry, so an update already pushed is not
                 // sent again on the next poll.
-                if (!_pushedLogIds.Add(key)) continue;
+                bool fresh; lock (_pushedLogIds) fresh = _pushedLogIds.Add(key);
+                if (!fresh) continue;
                 try
                 {
                     await client.EvaluateAsync("window.__codexLinkPushUsage("+ _json.Serialize(entry.Value)+")",null,CancellationToken.None,8000).ConfigureAwait(false);
@@ -561,7 +563,7 @@ namespace CodexLauncher
             }
             // The remembered set is trimmed to 512 keys; HashSet order is not insertion order, so
             // the removed keys are arbitrary rather than the oldest.
-            while (_pushedLogIds.Count > 512) { var first=System.Linq.Enumerable.FirstOrDefault(_pushedLogIds); if(first==null)break; _pushedLogIds.Remove(first); }
+            lock (_pushedLogIds) while (_pushedLogIds.Count > 512) { var first=System.Linq.Enumerable.FirstOrDefault(_pushedLogIds); if(first==null)break; _pushedLogIds.Remove(first); }
         }
 
         // Return every renderer worth showing the desktop overlay. Browser
@@ -849,18 +851,18 @@ namespace CodexLauncher
                         foreach (var pair in snapshot) safe[pair.Key] = pair.Value;
                         // ok is set true only when the snapshot is empty; a non-empty snapshot
                         // leaves ok absent from the result.
-                        safe["ok"] = snapshot != null && snapshot.Count == 0;
+                        if (snapshot.Count == 0) safe["ok"] = true;
                     }
-                    var response = new Dictionary<string, object>() { ["id"] = body.ContainsKey("requestId") ? Convert.ToString(body["requestId"]) : "", ["ok"] = error == null, ["result"] = safe, ["error"] = error == null ? null : PublicMessageSanitizer.Sanitize(error) ?? "" };
+                    var response = new Dictionary<string, object>() { ["id"] = body != null && body.ContainsKey("requestId") ? Convert.ToString(body["requestId"]) : "", ["ok"] = error == null, ["result"] = safe, ["error"] = error == null ? null : PublicMessageSanitizer.Sanitize(error) ?? "" };
                     await client.EvaluateAsync("window.__codexLinkResponse && window.__codexLinkResponse(" + _json.Serialize(response) + ")", contextId, CancellationToken.None, 3000).ConfigureAwait(false);
                     return;
                 }
                 if (type == "delete-conversation")
                 {
-                    var threadId = body.ContainsKey("threadId") ? Convert.ToString(body["threadId"]) : "";
+                    var threadId = body != null && body.ContainsKey("threadId") ? Convert.ToString(body["threadId"]) : "";
                     // Encode the same Codex thread identifier that the sidebar row uses.
                     var encodedId = AvatarProtocol.EncodeThreadId(threadId);
-                    var requestId = body.ContainsKey("requestId") ? Convert.ToString(body["requestId"]) : "";
+                    var requestId = body != null && body.ContainsKey("requestId") ? Convert.ToString(body["requestId"]) : "";
                     Dictionary<string, object> trace = null;
                     Exception error = null;
                     int lastStatus=0; string lastBody="";
@@ -1000,7 +1002,10 @@ namespace CodexLauncher
                     // A log with no token counts and a cost that is still pending or empty is not
                     // marked as seen, so a later poll can push it once it is settled.
                     if (!tokensReady && (pendingCostText == "结算中…" || string.IsNullOrEmpty(pendingCostText))) continue;
-                    _pushedLogIds.Add(logId);
+                    // A log whose cost is still pending is shown but not marked as seen, so its
+                    // settled cost is pushed on a later poll.
+                    bool costReady = pendingCostText != "结算中…" && !string.IsNullOrEmpty(pendingCostText);
+                    if (costReady) _pushedLogIds.Add(logId);
 
                     // Once more than 200 ids are tracked, 50 are dropped so the set stays bounded.
                     // A dropped id that returns within the 300-second window can be shown again.
@@ -1018,7 +1023,7 @@ namespace CodexLauncher
                     var display = new Dictionary<string, object>();
                     display.Add("costText", pendingCostText);
                     display.Add("balanceText", balText);
-                    display.Add("costReady", true);
+                    display.Add("costReady", costReady);
                     display.Add("logId", logId);
 
                     var expr = "(function(){try{if(typeof window.__codexLauncherShowUsage==='function'){window.__codexLauncherShowUsage(" +

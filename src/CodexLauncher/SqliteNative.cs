@@ -112,7 +112,8 @@ namespace CodexLauncher
             {
                 Marshal.FreeHGlobal(pPath);
             }
-            if (rc != SQLITE_OK) throw new Exception("sqlite open failed, rc=" + rc);
+            // A failed open still hands back a connection, which must be closed.
+            if (rc != SQLITE_OK) { sqlite3_close(db); throw new Exception("sqlite open failed, rc=" + rc); }
             try
             {
                 // Waits up to 15 s for locks held by other connections before failing with
@@ -156,7 +157,7 @@ namespace CodexLauncher
             {
                 Marshal.FreeHGlobal(pPath);
             }
-            if (rc != SQLITE_OK) throw new Exception("sqlite open failed, rc=" + rc);
+            if (rc != SQLITE_OK) { sqlite3_close(db); throw new Exception("sqlite open failed, rc=" + rc); }
             try
             {
             sqlite3_busy_timeout(db, 15000);
@@ -204,7 +205,7 @@ namespace CodexLauncher
             {
                 Marshal.FreeHGlobal(pPath);
             }
-            if (rc != SQLITE_OK) throw new Exception("sqlite open failed, rc=" + rc);
+            if (rc != SQLITE_OK) { sqlite3_close(db); throw new Exception("sqlite open failed, rc=" + rc); }
             try
             {
                 sqlite3_busy_timeout(db, 15000);
@@ -322,7 +323,7 @@ namespace CodexLauncher
             {
                 Marshal.FreeHGlobal(sourcePathPtr);
             }
-            if (rc != SQLITE_OK) throw new Exception("sqlite source open failed, rc=" + rc);
+            if (rc != SQLITE_OK) { sqlite3_close(sourceDb); throw new Exception("sqlite source open failed, rc=" + rc); }
             try
             {
                 IntPtr destPathPtr = AllocUtf8z(destinationPath);

@@ -710,7 +710,8 @@ namespace CodexLauncher
 
         /// <summary>
         /// Any unreadable, undecryptable, or malformed vault yields an empty state rather than an
-        /// error, so a corrupt vault silently loses its saved profiles on the next save.
+        /// error; the file is first copied to ".unreadable" (once), so the next save does not lose
+        /// its saved profiles.
         /// </summary>
         private TokenVaultState LoadState()
         {
@@ -735,6 +736,7 @@ namespace CodexLauncher
             }
             catch
             {
+                try { File.Copy(_vaultPath, _vaultPath + ".unreadable", false); } catch { }
                 return new TokenVaultState();
             }
         }

@@ -82,11 +82,15 @@ namespace App.Tests
                     Assert.Contains("30,000 / 200,000", context);
                     // Another thread without a session file reads as pending, and the page's one
                     // request gets one answer (the page is not driven through two sockets).
-                    await ValueAsync(page, "(f => { window.answers = 0; window.__codexLinkResponse = r => { window.answers++; f(r); }; })(window.__codexLinkResponse)");
+                    await ValueAsync(page, "(f => { window.answers = 0; window.__codexLinkResponse = r => { window.answers++; window.last = r; f(r); }; })(window.__codexLinkResponse)");
                     await ValueAsync(page, "document.querySelector('[data-thread-id=\"" + Other + "\"]').click()");
                     await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-context').textContent", "上下文 --");
                     await Task.Delay(300);
                     Assert.Equal("1", await ValueAsync(page, "window.answers"));
+                    // Back on the open thread, its ready snapshot is not marked as failed.
+                    await ValueAsync(page, "document.querySelector('[data-thread-id=\"" + Thread + "\"]').click()");
+                    await WaitForAsync(page, "document.querySelector('#codex-link-overlay .codex-link-context').textContent", "上下文剩余 85%");
+                    Assert.Equal("null", await ValueAsync(page, "window.last.result.ok"));
                 }
                 finally { await service.StopAsync(); }
                 Assert.Equal("未连接", service.Status);
@@ -180,6 +184,13 @@ namespace App.Tests
                     Assert.Contains("\"usedTokens\":30000", context);
                     Assert.Contains("\"contextWindow\":200000", context);
                     Assert.Contains("unknown_path", await ValueAsync(page, ask("/nothing")));
+                    // Deleting scrubs the id from the global state: as a later key, a string value and array items.
+                    string state = Path.Combine(_root, "homes", "codex", ".codex-global-state.json");
+                    File.WriteAllText(state, "{\"titles\":{\"a\":\"A\",\"" + Thread + "\":\"T\"},\"active\":\"" + Thread + "\",\"pinned\":[\"" + Thread + "\",\"a\"],\"order\":[\"a\",\"" + Thread + "\",\"b\"]}");
+                    Assert.Contains("\"ok\":true", await ValueAsync(page, ask("/thread/delete")));
+                    string scrubbed = File.ReadAllText(state);
+                    Assert.DoesNotContain(Thread, scrubbed);
+                    Assert.NotNull(new JavaScriptSerializer().DeserializeObject(scrubbed));
                 }
                 finally { await service.StopAsync(); }
             }
