@@ -46,7 +46,8 @@ namespace App.Tests
         public async Task<CdpClient> ConnectPageAsync()
         {
             var client = await ConnectAsync();
-            await WaitForAsync(client, "document.readyState", "complete");
+            // The first document is about:blank, already complete; wait for the stand-in page itself.
+            await WaitForAsync(client, "location.pathname.endsWith('index.html') && document.readyState", "complete");
             return client;
         }
 

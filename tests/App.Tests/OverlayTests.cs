@@ -110,10 +110,8 @@ namespace App.Tests
                     Assert.True(await service.WaitUntilReadyAsync(15000), service.LastConnectionError);
                     string button = "document.querySelector('[data-thread-id=\"" + Other + "\"] .codex-link-delete')";
                     await WaitForAsync(page, button + "?.textContent", "删除");
-                    // The first click only asks for confirmation.
-                    await ValueAsync(page, button + ".click()");
-                    Assert.Contains(Other, await ValueAsync(page, ThreadList));
-                    await ValueAsync(page, button + ".click()");
+                    // The first click only asks for confirmation; the second, inside its 3 s window, deletes.
+                    Assert.Equal("[\"确认删除\",\"删除中…\"]", await ValueAsync(page, "(b => { b.click(); const armed = b.textContent; b.click(); return [armed, b.textContent]; })(" + button + ")"));
                     await WaitForAsync(page, "document.querySelectorAll('[data-app-action-sidebar-thread-row]').length", "2");
                     var list = await ValueAsync(page, ThreadList);
                     Assert.DoesNotContain(Other, list);
