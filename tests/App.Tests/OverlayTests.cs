@@ -112,7 +112,7 @@ namespace App.Tests
                     await WaitForAsync(page, button + "?.textContent", "删除");
                     // The first click only asks for confirmation; the second, inside its 3 s window, deletes.
                     Assert.Equal("[\"确认删除\",\"删除中…\"]", await ValueAsync(page, "(b => { b.click(); const armed = b.textContent; b.click(); return [armed, b.textContent]; })(" + button + ")"));
-                    await WaitForAsync(page, "document.querySelectorAll('[data-app-action-sidebar-thread-row]').length", "2");
+                    await WaitForAsync(page, "document.querySelectorAll('[data-app-action-sidebar-thread-row]').length + ':' + (" + button + "?.textContent ?? 'gone')", "2:gone");
                     var list = await ValueAsync(page, ThreadList);
                     Assert.DoesNotContain(Other, list);
                     Assert.Contains(Thread, list);
