@@ -111,7 +111,7 @@ namespace App.Tests
                     string button = "document.querySelector('[data-thread-id=\"" + Other + "\"] .codex-link-delete')";
                     await WaitForAsync(page, button + "?.textContent", "删除");
                     // The first click only asks for confirmation; the second, inside its 3 s window, deletes.
-                    Assert.Equal("[\"确认删除\",\"删除中…\"]", await ValueAsync(page, "(b => { b.click(); const armed = b.textContent; b.click(); return [armed, b.textContent]; })(" + button + ")"));
+                    Assert.Equal("[\"确认删除\",true,\"删除中…\"]", await ValueAsync(page, "(async b => { b.click(); const armed = b.textContent, kept = (await " + ThreadList + ").includes('" + Other + "'); b.click(); return [armed, kept, b.textContent]; })(" + button + ")"));
                     await WaitForAsync(page, "document.querySelectorAll('[data-app-action-sidebar-thread-row]').length + ':' + (" + button + "?.textContent ?? 'gone')", "2:gone");
                     var list = await ValueAsync(page, ThreadList);
                     Assert.DoesNotContain(Other, list);
