@@ -1,27 +1,10 @@
 using System;
 using System.Net;
-using System.Management;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Web;
-using System.Web.Script.Serialization;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace AILink {
     // Runtime profiles and global settings stay separate to preserve shared behavior.

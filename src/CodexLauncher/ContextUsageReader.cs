@@ -1,27 +1,10 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
 using System.Web.Script.Serialization;
 using System.Text;
-using System.Windows.Forms;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
-using System.Management;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
-using Forms = System.Windows.Forms;
-using WpfWpf = System.Windows;
-using WpfControls = System.Windows.Controls;
-using WpfCore = System.Windows.Media;
-using WpfForms = System.Windows.Forms.Integration.WindowsFormsHost;
 
 namespace CodexLauncher
 {

@@ -1,24 +1,9 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Runtime.InteropServices;
 using System.Linq;
-using System.Runtime.ExceptionServices;
-using System.Security;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
-
-
 
 namespace ZCodeLink {
     internal sealed class ModelCapability {

@@ -1,8 +1,4 @@
-using Microsoft.Win32;
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Web.Script.Serialization;
 
 namespace ZCodeLink {
     /// <summary>
