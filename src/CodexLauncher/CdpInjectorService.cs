@@ -636,7 +636,7 @@ namespace CodexLauncher
         private async Task<Dictionary<string, object>> RequestNativeThreadDeletionAsync(CdpClient client, int contextId, string threadId, string phase, bool absent)
         {
             if (client == null || client.IsClosed) return null;
-            var encoded = AvatarProtocol.EncodeThreadId(threadId);
+            var encoded = ThreadIdEncoding.EncodeThreadId(threadId);
             var encodedDelete = Uri.EscapeDataString(encoded);
             // Drive React Query itself so that the cache invalidation removes the
             // thread from the renderer's thread list queries.
@@ -679,7 +679,7 @@ namespace CodexLauncher
                             PublicMessageSanitizer.Sanitize(body).Substring(0,Math.Min(360,(PublicMessageSanitizer.Sanitize(body) ?? "").Length)).Replace('\r',' ').Replace('\n',' ');
                     }
                     else if (result != null && result.ContainsKey("value")) detail += " rawValue=" + PublicMessageSanitizer.Sanitize(Convert.ToString(result["value"]));
-                    else detail += " result=" + PublicMessageSanitizer.Sanitize(JsonStandards.Write(evaluated));
+                    else detail += " result=" + PublicMessageSanitizer.Sanitize(_json.Serialize(evaluated));
                     // Because absent is false in every call shown, acceptance depends only on the
                     // script's ok flag.
                     bool accepted = (trace != null && trace.ContainsKey("ok") ? Convert.ToBoolean(trace["ok"], System.Globalization.CultureInfo.InvariantCulture) : false)
@@ -858,7 +858,7 @@ namespace CodexLauncher
                 {
                     var threadId = body != null && body.ContainsKey("threadId") ? Convert.ToString(body["threadId"]) : "";
                     // Encode the same Codex thread identifier that the sidebar row uses.
-                    var encodedId = AvatarProtocol.EncodeThreadId(threadId);
+                    var encodedId = ThreadIdEncoding.EncodeThreadId(threadId);
                     var requestId = body != null && body.ContainsKey("requestId") ? Convert.ToString(body["requestId"]) : "";
                     Dictionary<string, object> trace = null;
                     Exception error = null;

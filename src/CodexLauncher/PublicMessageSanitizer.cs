@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
 
 namespace CodexLauncher
 {
@@ -77,15 +76,7 @@ namespace CodexLauncher
         }
     }
 
-    internal static class JsonStandards
-    {
-        public static string Write(object value)
-        {
-            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(value);
-        }
-    }
-
-    internal static class AvatarProtocol
+    internal static class ThreadIdEncoding
     {
         /// <summary>
         /// Base64url without padding of the UTF-8 id, the form the page decodes with atob. An id

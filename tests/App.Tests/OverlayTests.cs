@@ -116,7 +116,7 @@ namespace App.Tests
                     var list = await ValueAsync(page, ThreadList);
                     Assert.DoesNotContain(Other, list);
                     Assert.Contains(Thread, list);
-                    Assert.Contains("404", await ValueAsync(page, "window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',method:'GET',url:'/threads/" + AvatarProtocol.EncodeThreadId(Other) + "'}).then(r => r.status)"));
+                    Assert.Contains("404", await ValueAsync(page, "window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',method:'GET',url:'/threads/" + ThreadIdEncoding.EncodeThreadId(Other) + "'}).then(r => r.status)"));
                 }
                 finally { await service.StopAsync(); }
             }
