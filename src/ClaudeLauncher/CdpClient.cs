@@ -56,7 +56,7 @@ namespace ClaudeLauncher
             {
                 { "id", id },
                 { "method", method },
-                { "params", parameters ?? (object)new Dictionary<string, object>() }
+                { "params", parameters ?? new Dictionary<string, object>() }
             };
             string text = _json.Serialize(msg);
             byte[] buf = Encoding.UTF8.GetBytes(text);
@@ -107,7 +107,7 @@ namespace ClaudeLauncher
             {
                 while (!token.IsCancellationRequested && _ws != null && _ws.State == WebSocketState.Open)
                 {
-                    using (var sb = new MemoryStream())
+                    using (var message = new MemoryStream())
                     {
                         WebSocketReceiveResult result;
                         do
@@ -116,10 +116,10 @@ namespace ClaudeLauncher
                             // A Close frame ends the loop at once and drops any partial message
                             // already buffered.
                             if (result.MessageType == WebSocketMessageType.Close) return;
-                            sb.Write(buf, 0, result.Count);
+                            message.Write(buf, 0, result.Count);
                         } while (!result.EndOfMessage);
 
-                        string text = Encoding.UTF8.GetString(sb.ToArray());
+                        string text = Encoding.UTF8.GetString(message.ToArray());
                         // A handler that throws loses only its own message; the loop reads on.
                         try { HandleMessage(text); } catch { }
                     }
@@ -160,11 +160,11 @@ namespace ClaudeLauncher
             string method = msg.ContainsKey("method") ? Convert.ToString(msg["method"]) : null;
             if (method == "Runtime.bindingCalled")
             {
-                var pr = msg.ContainsKey("params") ? msg["params"] as Dictionary<string, object> : null;
-                if (pr != null)
+                var parameters = msg.ContainsKey("params") ? msg["params"] as Dictionary<string, object> : null;
+                if (parameters != null)
                 {
-                    string name = Convert.ToString(pr.ContainsKey("name") ? pr["name"] : "");
-                    string payload = Convert.ToString(pr.ContainsKey("payload") ? pr["payload"] : "");
+                    string name = Convert.ToString(parameters.ContainsKey("name") ? parameters["name"] : "");
+                    string payload = Convert.ToString(parameters.ContainsKey("payload") ? parameters["payload"] : "");
                     var h = BindingCalled;
                     // Handlers run on the receive loop, so a slow handler delays every later reply
                     // and event.
@@ -174,9 +174,9 @@ namespace ClaudeLauncher
             else if (method == "Network.responseReceived" || method == "Network.loadingFinished")
             {
                 // The params dictionary may be null here; handlers get it as-is.
-                var pr = msg.ContainsKey("params") ? msg["params"] as Dictionary<string, object> : null;
+                var parameters = msg.ContainsKey("params") ? msg["params"] as Dictionary<string, object> : null;
                 var h = NetworkEvent;
-                if (h != null) h(method, pr);
+                if (h != null) h(method, parameters);
             }
         }
 

@@ -297,7 +297,7 @@ namespace ClaudeLauncher
             catch { return null; }
         }
 
-        internal static Dictionary<string, object> ReadContextSnapshotForTests(string codexHome, string threadId)
+        internal static Dictionary<string, object> ReadContextSnapshot(string codexHome, string threadId)
         {
             string file = FindContextSession(Path.GetFullPath(codexHome), threadId ?? "");
             if (String.IsNullOrWhiteSpace(file)) return new Dictionary<string, object> { { "available", false } };
@@ -336,7 +336,7 @@ namespace ClaudeLauncher
             string threadId = "";
             if (body != null && body.ContainsKey("threadId")) threadId = Convert.ToString(body["threadId"]) ?? "";
             string codexHome = Paths.ConfigHome("codex");
-            return ReadContextSnapshotForTests(codexHome, threadId);
+            return ReadContextSnapshot(codexHome, threadId);
         }
 
         /// <summary>
@@ -361,26 +361,25 @@ namespace ClaudeLauncher
                 }
                 if (_pushedLogIds.Contains(logId)) continue;
 
-                long logTimeMs = 0;
+                long createdAt = 0;
                 try
                 {
-                    var rawT = e.ContainsKey("created_at") ? e["created_at"] : 0;
-                    logTimeMs = Convert.ToInt64(rawT);
+                    createdAt = Convert.ToInt64(e.ContainsKey("created_at") ? e["created_at"] : 0);
                 }
                 catch { }
                 long nowSec = (long)((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
-                // created_at is compared as seconds even though the name says ms; entries older
-                // than 300 s are marked as done and never shown.
-                if (logTimeMs > 0 && (nowSec - logTimeMs) > 300)
+                // created_at is in seconds; entries older than 300 s are marked as done and never
+                // shown.
+                if (createdAt > 0 && (nowSec - createdAt) > 300)
                 {
                     _pushedLogIds.Add(logId);
                     continue;
                 }
 
                 long inputTok = 0, outputTok = 0, totalTok = 0;
-                try { var v = e.ContainsKey("inputTokens") ? e["inputTokens"] : 0; inputTok = Convert.ToInt64(v); } catch { }
-                try { var v = e.ContainsKey("outputTokens") ? e["outputTokens"] : 0; outputTok = Convert.ToInt64(v); } catch { }
-                try { var v = e.ContainsKey("totalTokens") ? e["totalTokens"] : 0; totalTok = Convert.ToInt64(v); } catch { }
+                try { inputTok = Convert.ToInt64(e.ContainsKey("inputTokens") ? e["inputTokens"] : 0); } catch { }
+                try { outputTok = Convert.ToInt64(e.ContainsKey("outputTokens") ? e["outputTokens"] : 0); } catch { }
+                try { totalTok = Convert.ToInt64(e.ContainsKey("totalTokens") ? e["totalTokens"] : 0); } catch { }
                 if (totalTok <= 0) totalTok = inputTok + outputTok;
                 string modelName = Convert.ToString(e.ContainsKey("model") ? e["model"] : "");
                 string costText = Convert.ToString(e.ContainsKey("costText") ? e["costText"] : "结算中…");
@@ -487,54 +486,54 @@ namespace ClaudeLauncher
                 // key's separator.
                 if (colon < 0 || colon - quoteR > 3) { s = s.Remove(idx, threadId.Length); continue; }
 
-                int vs = colon + 1;
-                while (vs < s.Length && char.IsWhiteSpace(s[vs])) vs++;
-                if (vs >= s.Length) break;
+                int valueStart = colon + 1;
+                while (valueStart < s.Length && char.IsWhiteSpace(s[valueStart])) valueStart++;
+                if (valueStart >= s.Length) break;
 
-                int ve = vs;
-                char first = s[vs];
+                int valueEnd = valueStart;
+                char first = s[valueStart];
                 if (first == '"')
                 {
-                    ve = vs + 1;
-                    while (ve < s.Length)
+                    valueEnd = valueStart + 1;
+                    while (valueEnd < s.Length)
                     {
                         // A backslash skips the next character, so escaped quotes do not end the
                         // string value early.
-                        if (s[ve] == '\\') { ve += 2; continue; }
-                        if (s[ve] == '"') { ve++; break; }
-                        ve++;
+                        if (s[valueEnd] == '\\') { valueEnd += 2; continue; }
+                        if (s[valueEnd] == '"') { valueEnd++; break; }
+                        valueEnd++;
                     }
                 }
                 else if (first == '{' || first == '[')
                 {
                     char open = first, close = first == '{' ? '}' : ']';
-                    int depth = 0; ve = vs;
-                    while (ve < s.Length)
+                    int depth = 0; valueEnd = valueStart;
+                    while (valueEnd < s.Length)
                     {
-                        char c = s[ve];
-                        if (c == '\\') { ve += 2; continue; }
+                        char c = s[valueEnd];
+                        if (c == '\\') { valueEnd += 2; continue; }
                         if (c == open) depth++;
-                        else if (c == close) { depth--; ve++; if (depth <= 0) break; continue; }
-                        ve++;
+                        else if (c == close) { depth--; valueEnd++; if (depth <= 0) break; continue; }
+                        valueEnd++;
                     }
                 }
                 else
                 {
-                    while (ve < s.Length && s[ve] != ',' && s[ve] != '}' && s[ve] != ']') ve++;
+                    while (valueEnd < s.Length && s[valueEnd] != ',' && s[valueEnd] != '}' && s[valueEnd] != ']') valueEnd++;
                 }
 
                 int remLeft = quoteL;
-                int rl = quoteL - 1;
-                while (rl >= 0 && char.IsWhiteSpace(s[rl])) rl--;
+                int beforeKey = quoteL - 1;
+                while (beforeKey >= 0 && char.IsWhiteSpace(s[beforeKey])) beforeKey--;
                 // The comma before the key is taken with it; if there is none, the comma after the
                 // value is taken instead, so only one separator ever goes.
-                if (rl >= 0 && s[rl] == ',') remLeft = rl;
+                if (beforeKey >= 0 && s[beforeKey] == ',') remLeft = beforeKey;
 
-                int remRight = ve;
+                int remRight = valueEnd;
                 if (remLeft == quoteL)
                 {
-                    int rr = ve; while (rr < s.Length && char.IsWhiteSpace(s[rr])) rr++;
-                    if (rr < s.Length && s[rr] == ',') remRight = rr + 1;
+                    int afterValue = valueEnd; while (afterValue < s.Length && char.IsWhiteSpace(s[afterValue])) afterValue++;
+                    if (afterValue < s.Length && s[afterValue] == ',') remRight = afterValue + 1;
                 }
 
                 if (remLeft < 0 || remRight <= remLeft || remRight > s.Length) break;
@@ -706,15 +705,15 @@ namespace ClaudeLauncher
                 }
                 else if (path == "/thread/delete")
                 {
-                    string tid = "", ttl = "";
+                    string threadId = "", title = "";
                     if (body != null)
                     {
-                        if (body.ContainsKey("threadId")) tid = Convert.ToString(body["threadId"]) ?? "";
-                        if (body.ContainsKey("title")) ttl = Convert.ToString(body["title"]) ?? "";
+                        if (body.ContainsKey("threadId")) threadId = Convert.ToString(body["threadId"]) ?? "";
+                        if (body.ContainsKey("title")) title = Convert.ToString(body["title"]) ?? "";
                     }
-                    var d = DeleteCodexThreadLocal(tid, ttl);
-                    result = d;
-                    try { _log("删除对话: " + tid + " => " + Convert.ToString(d.ContainsKey("message") ? d["message"] : d["ok"]), "ok"); } catch { }
+                    var deletion = DeleteCodexThreadLocal(threadId, title);
+                    result = deletion;
+                    try { _log("删除对话: " + threadId + " => " + Convert.ToString(deletion.ContainsKey("message") ? deletion["message"] : deletion["ok"]), "ok"); } catch { }
                 }
                 else
                 {
@@ -744,16 +743,16 @@ namespace ClaudeLauncher
         /// 监听 Codex 自身发出的对话 API 响应（Network.loadingFinished），
         /// 仅在请求 URL 匹配 LLM 端点时向页面推送 usage 事件。
         /// </summary>
-        private async void OnNetworkEvent(string method, Dictionary<string, object> p)
+        private async void OnNetworkEvent(string method, Dictionary<string, object> parameters)
         {
             try
             {
-                if (p == null || _client == null) return;
+                if (parameters == null || _client == null) return;
 
                 if (method == "Network.responseReceived")
                 {
-                    string reqId = Convert.ToString(p.ContainsKey("requestId") ? p["requestId"] : "");
-                    var respObj = p.ContainsKey("response") ? p["response"] as Dictionary<string, object> : null;
+                    string reqId = Convert.ToString(parameters.ContainsKey("requestId") ? parameters["requestId"] : "");
+                    var respObj = parameters.ContainsKey("response") ? parameters["response"] as Dictionary<string, object> : null;
                     string url = respObj != null && respObj.ContainsKey("url") ? Convert.ToString(respObj["url"]) : "";
                     string mime = respObj != null && respObj.ContainsKey("mimeType") ? Convert.ToString(respObj["mimeType"]) : "";
                     if (string.IsNullOrEmpty(reqId) || string.IsNullOrEmpty(url)) return;
@@ -775,7 +774,7 @@ namespace ClaudeLauncher
 
                 if (method == "Network.loadingFinished")
                 {
-                    string reqId = Convert.ToString(p.ContainsKey("requestId") ? p["requestId"] : "");
+                    string reqId = Convert.ToString(parameters.ContainsKey("requestId") ? parameters["requestId"] : "");
                     if (string.IsNullOrEmpty(reqId)) return;
                     string url;
                     lock (_netGate)
@@ -793,9 +792,9 @@ namespace ClaudeLauncher
                     var comp = bodyObj as Dictionary<string, object>;
                     if (comp == null) return;
                     // body 可能包在 result 里；否则直接从整个对象取
-                    var data0 = comp.ContainsKey("result") ? comp["result"] as Dictionary<string, object> : comp;
-                    if (data0 == null) return;
-                    string body = Convert.ToString(data0.ContainsKey("body") ? data0["body"] : "");
+                    var bodyResult = comp.ContainsKey("result") ? comp["result"] as Dictionary<string, object> : comp;
+                    if (bodyResult == null) return;
+                    string body = Convert.ToString(bodyResult.ContainsKey("body") ? bodyResult["body"] : "");
                     // Bodies over 2,000,000 chars are skipped so huge payloads are not sent into
                     // the page.
                     if (string.IsNullOrEmpty(body) || body.Length > 2000000) return;

@@ -49,17 +49,17 @@ namespace ClaudeLauncher {
             // Each elevated install gets its own GUID-named folder, so concurrent or leftover runs
             // never share a result file.
             string runtime = Path.Combine(AppPaths.LocalRoot, "runtime", "install-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(runtime); string result = Path.Combine(runtime, "result.json");
-            string script = BuildElevatedScript(path, result, WindowsIdentity.GetCurrent().User.Value);
+            Directory.CreateDirectory(runtime); string resultPath = Path.Combine(runtime, "result.json");
+            string script = BuildElevatedScript(path, resultPath, WindowsIdentity.GetCurrent().User.Value);
             try { using(var process = Process.Start(ElevatedStartInfo(script))) {
                 if(process == null) throw new InvalidOperationException("未能请求 Claude 安装权限。");
                 // The 1800000 ms limit is 30 minutes, matching the 1800-second limit of the
                 // unelevated run.
                 if(!process.WaitForExit(1800000)) throw new InvalidOperationException("Claude 安装尚未结束，请等待 Windows 安装操作完成。");
                 if(process.ExitCode == 23) throw new ClaudeSetupRequiredException();
-                if(!File.Exists(result)) throw new InvalidOperationException("Claude 安装没有返回结果，未报告安装成功。");
+                if(!File.Exists(resultPath)) throw new InvalidOperationException("Claude 安装没有返回结果，未报告安装成功。");
                 var serializer = new JavaScriptSerializer();
-                var response = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(result, System.Text.Encoding.UTF8));
+                var response = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(resultPath, System.Text.Encoding.UTF8));
                 if(response == null || !response.ContainsKey("success") || !Convert.ToBoolean(response["success"])) throw new InvalidOperationException(response != null && response.ContainsKey("error") ? Convert.ToString(response["error"]) : "Claude 安装未完成。");
                 return Convert.ToString(response["data"]);
             } } catch(System.ComponentModel.Win32Exception error) {
@@ -72,7 +72,7 @@ namespace ClaudeLauncher {
                 // Cleanup ignores IOException so a locked result file does not hide the original
                 // install error. Directory.Delete only removes an empty directory, so the result
                 // file is deleted first.
-                try { if(File.Exists(result)) File.Delete(result); Directory.Delete(runtime); } catch(IOException) { }
+                try { if(File.Exists(resultPath)) File.Delete(resultPath); Directory.Delete(runtime); } catch(IOException) { }
             }
         }
 
@@ -86,8 +86,7 @@ namespace ClaudeLauncher {
             // change between the unelevated check and the elevated run. The result is always
             // written as JSON to resultPath, even on failure, so the caller can tell a thrown
             // error from a missing result.
-            string script = "$ErrorActionPreference = 'Stop'\nif ([Security.Principal.WindowsIdentity]::GetCurrent().User.Value -ne '" + sid.Replace("'", "''") + "') { exit 23 }\n$resultPath = '" + resultPath.Replace("'", "''") + "'\ntry {\n$signature = Get-AuthenticodeSignature -LiteralPath '" + quoted + "'\nif ($signature.Status -ne 'Valid' -or -not $signature.SignerCertificate -or $signature.SignerCertificate.Subject -notlike '*Anthropic, PBC*') { throw 'Claude 安装包签名无效。' }\n$data = & {\n" + BuildInstallScript(path) + "\n}\n$result = @{ success = $true; data = [string]$data }\n} catch { $result = @{ success = $false; error = $_.ToString() } }\n[IO.File]::WriteAllText($resultPath, ($result | ConvertTo-Json -Compress), (New-Object Text.UTF8Encoding($false)))\n";
-            return script;
+            return "$ErrorActionPreference = 'Stop'\nif ([Security.Principal.WindowsIdentity]::GetCurrent().User.Value -ne '" + sid.Replace("'", "''") + "') { exit 23 }\n$resultPath = '" + resultPath.Replace("'", "''") + "'\ntry {\n$signature = Get-AuthenticodeSignature -LiteralPath '" + quoted + "'\nif ($signature.Status -ne 'Valid' -or -not $signature.SignerCertificate -or $signature.SignerCertificate.Subject -notlike '*Anthropic, PBC*') { throw 'Claude 安装包签名无效。' }\n$data = & {\n" + BuildInstallScript(path) + "\n}\n$result = @{ success = $true; data = [string]$data }\n} catch { $result = @{ success = $false; error = $_.ToString() } }\n[IO.File]::WriteAllText($resultPath, ($result | ConvertTo-Json -Compress), (New-Object Text.UTF8Encoding($false)))\n";
         }
 
         internal static string BuildRepairScript() {

@@ -46,13 +46,12 @@ namespace ClaudeLauncher
         public async Task ImportAsync(bool replaceAll = false, IEnumerable<string> oneMillionModelNames = null, IEnumerable<string> preferOneMillionModelNames = null)
         {
             if (!_account.State.LoggedIn) throw new InvalidOperationException("请先登录后再导入 API。");
-            string baseUrl = (_account.State.BaseUrl ?? "https://api.relay.example").TrimEnd('/');
-            string endpoint = baseUrl;
+            string endpoint = (_account.State.BaseUrl ?? "https://api.relay.example").TrimEnd('/');
             await EnsureTargetGroupsAsync().ConfigureAwait(false);
 
             _log("开始创建/复用 " + TokenTargets.Length + " 条 Claude 路线（无模型限制）…", "info");
             var tokens = await ListAllTokensAsync().ConfigureAwait(false);
-            var log = new List<string>();
+            var routeResults = new List<string>();
 
             for (int index = 0; index < TokenTargets.Length; index++)
             {
@@ -87,17 +86,17 @@ namespace ClaudeLauncher
                     if (needsRename || needsScopeRepair)
                     {
                         await _account.RequestJsonAsync("PUT", "/api/token/", req).ConfigureAwait(false);
-                        log.Add(tokenName + ":updated");
+                        routeResults.Add(tokenName + ":updated");
                     }
                     else
                     {
-                        log.Add(tokenName + ":reused");
+                        routeResults.Add(tokenName + ":reused");
                     }
                 }
                 else
                 {
                     await _account.RequestJsonAsync("POST", "/api/token/", req).ConfigureAwait(false);
-                    log.Add(tokenName + ":created");
+                    routeResults.Add(tokenName + ":created");
                     // The list is reloaded after each create so a later iteration sees the new
                     // route and a legacy name cannot match a token created in this same run.
                     tokens = await ListAllTokensAsync().ConfigureAwait(false);
@@ -178,7 +177,7 @@ namespace ClaudeLauncher
                 profile["preferOneMillionModels"] = preferOneMillionModels.ToArray();
             }
             // Per-route results are logged only after every step has succeeded.
-            foreach (var s in log) _log(s, "info");
+            foreach (var s in routeResults) _log(s, "info");
             // replaceAll rewrites the managed profiles; otherwise they are merged with what is
             // stored.
             if (replaceAll) _vault.ReplaceWithManagedProfiles(profiles, endpoint);
@@ -305,10 +304,10 @@ namespace ClaudeLauncher
         /// </summary>
         private static List<string> FilterModelNames(IEnumerable<string> requested, IEnumerable<string> allowed)
         {
-            var allowedSet = new HashSet<string>(NormalizeModelNames(requested), StringComparer.OrdinalIgnoreCase);
+            var requestedSet = new HashSet<string>(NormalizeModelNames(requested), StringComparer.OrdinalIgnoreCase);
             var result = new List<string>();
             foreach (string model in NormalizeModelNames(allowed))
-                if (allowedSet.Contains(model)) result.Add(model);
+                if (requestedSet.Contains(model)) result.Add(model);
             return result;
         }
 

@@ -117,8 +117,8 @@ namespace CodexLauncher
             // its timeout.
             if (source != null) source.TrySetResult(false);
             if (_loopCts != null) _loopCts.Cancel();
-            var task = _loopTask;
-            var pages = _additionalPageTask;
+            var loopTask = _loopTask;
+            var additionalPageTask = _additionalPageTask;
             var client = _client;
             var additional = AdditionalPageClients();
             // The dictionary is cleared before disposing so the page loop cannot hand out a client
@@ -129,15 +129,15 @@ namespace CodexLauncher
             SetStatus("未连接");
             if (client != null) client.Dispose();
             foreach (var item in additional) { if (item != null) item.Dispose(); }
-            if (task != null)
+            if (loopTask != null)
             {
                 // Each background task gets at most 2 seconds to observe cancellation; Stop
                 // returns even if it has not finished.
-                await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
+                await Task.WhenAny(loopTask, Task.Delay(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
             }
-            if (pages != null)
+            if (additionalPageTask != null)
             {
-                await Task.WhenAny(pages, Task.Delay(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
+                await Task.WhenAny(additionalPageTask, Task.Delay(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
             }
         }
 
@@ -292,12 +292,12 @@ namespace CodexLauncher
                     {
                         foreach (var item in _additionalPages)
                         {
-                            CdpClient dead;
+                            CdpClient current;
                             // Entries whose target vanished from /json/list are collected under
                             // the lock and disposed outside it, so a slow Dispose never holds the
                             // gate.
-                            if (!wanted.Contains(item.Key) || !_additionalPages.TryGetValue(item.Key, out dead)
-                                || !ReferenceEquals(dead, item.Value)) remove.Add(item);
+                            if (!wanted.Contains(item.Key) || !_additionalPages.TryGetValue(item.Key, out current)
+                                || !ReferenceEquals(current, item.Value)) remove.Add(item);
                         }
                         foreach (var item in remove) _additionalPages.Remove(item.Key);
                     }
@@ -410,14 +410,13 @@ namespace CodexLauncher
             var targets = new List<CdpClient>();
             var active = client ?? _client;
             if (active != null && !active.IsClosed) targets.Add(active);
-            var additional = AdditionalPageClients();
-            foreach (var item in additional) { if (item != null && !item.IsClosed) targets.Add(item); }
+            foreach (var item in AdditionalPageClients()) { if (item != null && !item.IsClosed) targets.Add(item); }
             if (targets.Count == 0) return;
-            var public_data = _account.ToPublicData();
+            var publicData = _account.ToPublicData();
             var payload = _json.Serialize(new Dictionary<string, object>()
             {
-                ["balanceText"] = public_data["balanceText"],
-                ["account"] = public_data,
+                ["balanceText"] = publicData["balanceText"],
+                ["account"] = publicData,
             });
             try
             {
@@ -480,9 +479,8 @@ namespace CodexLauncher
             await client.EvaluateAsync(source, null, CancellationToken.None, 2000).ConfigureAwait(false);
         }
 
-        // Test-only bridge to the context reader without requiring a real
-        // CDP DevTools connection.
-        internal static Dictionary<string, object> ReadContextSnapshotForTests(string codexHome, string threadId)
+        // The context figure of a thread, read from the session files under the Codex home.
+        internal static Dictionary<string, object> ReadContextSnapshot(string codexHome, string threadId)
         {
             return ContextUsageReader.Read(codexHome, threadId);
         }
@@ -493,7 +491,7 @@ namespace CodexLauncher
             if (body != null && body.ContainsKey("threadId")) thread = Convert.ToString(body["threadId"]) ?? "";
             string home = Environment.GetEnvironmentVariable("CODEXLINK_TEST_CODEX_HOME");
             string codexHome = string.IsNullOrWhiteSpace(home) ? AILink.Paths.ConfigHome("codex") : home;
-            return ReadContextSnapshotForTests(codexHome, thread);
+            return ReadContextSnapshot(codexHome, thread);
         }
 
         // Local logs provide a resilient history fallback when CDP events were
@@ -501,14 +499,14 @@ namespace CodexLauncher
         private async Task PushRecentUsageFromLogsAsync(CdpClient client)
         {
             if (client == null || client.IsClosed) return;
-            var logs = AILink.Paths.ConfigHome("codex") + @"\logs\codex_desktop_notifications.log";
-            if (!File.Exists(logs)) return;
+            var logPath = AILink.Paths.ConfigHome("codex") + @"\logs\codex_desktop_notifications.log";
+            if (!File.Exists(logPath)) return;
             var entries = new List<KeyValuePair<string, Dictionary<string, object>>>();
             try
             {
                 // FileShare.ReadWrite | FileShare.Delete lets the log be read while the desktop
                 // app is still writing or rotating it.
-                using (var stream = new FileStream(logs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     // Only the last 320000 bytes of the log are read. When the read starts
                     // mid-file, the first partial line is dropped so JSON parsing begins on a line
@@ -516,7 +514,7 @@ namespace CodexLauncher
                     long size = stream.Length; long offset = Math.Max(0, size - 320000);
                     stream.Seek(offset, SeekOrigin.Begin);
                     var bytes = new byte[size - offset]; int read = stream.Read(bytes, 0, bytes.Length);
-                    var text = Encoding.UTF8.GetString(bytes, 0, read); if (offset > 0) { int line=text.IndexOf('\n'); if(line>=0) text=text.Substring(line+1);}    
+                    var text = Encoding.UTF8.GetString(bytes, 0, read); if (offset > 0) { int newline=text.IndexOf('\n'); if(newline>=0) text=text.Substring(newline+1);}    
                     foreach (var raw in text.Split(new[]{'\n'},StringSplitOptions.RemoveEmptyEntries))
                     {
                         // Log lines carry a prefix before the JSON object, so parsing starts at
@@ -560,7 +558,7 @@ namespace CodexLauncher
             }
             // The remembered set is trimmed to 512 keys; HashSet order is not insertion order, so
             // the removed keys are arbitrary rather than the oldest.
-            lock (_pushedLogIds) while (_pushedLogIds.Count > 512) { var first=System.Linq.Enumerable.FirstOrDefault(_pushedLogIds); if(first==null)break; _pushedLogIds.Remove(first); }
+            lock (_pushedLogIds) while (_pushedLogIds.Count > 512) { var first=_pushedLogIds.FirstOrDefault(); if(first==null)break; _pushedLogIds.Remove(first); }
         }
 
         // Return every renderer worth showing the desktop overlay. Browser
@@ -593,7 +591,7 @@ namespace CodexLauncher
             catch { return null; }
             // JavaScriptSerializer can hand back either object[] or ArrayList for a JSON array, so
             // both shapes are normalised to an array before scoring.
-            var targets = parsed as object[]; if(targets==null){ var list=parsed as System.Collections.ArrayList; if(list!=null) targets=System.Linq.Enumerable.Cast<object>(list).ToArray(); } if(targets==null) return null;
+            var targets = parsed as object[]; if(targets==null){ var list=parsed as System.Collections.ArrayList; if(list!=null) targets=list.Cast<object>().ToArray(); } if(targets==null) return null;
             string best = null; int bestScore = int.MinValue;
             foreach (var item in targets)
             {
@@ -626,7 +624,7 @@ namespace CodexLauncher
             }
             // A winner needs a final score of at least 80, which includes the flat 50 every
             // eligible target gets. For example, a page titled "Codex" at an app: URL with
-            // index.html scores 120+80?+180+60+50, while a blank page with nothing else scores
+            // index.html scores 120+180+60+50 (80 more when the URL names codex), while a blank page with nothing else scores
             // -200+50 and is never returned.
             return bestScore >= 80 ? best : null;
         }
@@ -637,19 +635,19 @@ namespace CodexLauncher
         {
             if (client == null || client.IsClosed) return null;
             var encoded = ThreadIdEncoding.EncodeThreadId(threadId);
-            var encodedDelete = Uri.EscapeDataString(encoded);
+            var escapedId = Uri.EscapeDataString(encoded);
             // Drive React Query itself so that the cache invalidation removes the
             // thread from the renderer's thread list queries.
             bool needsCacheRepair = !absent || string.Equals(phase, "omitted", StringComparison.Ordinal);
             var source = "(async()=>{const id=" + JavaScriptString(encoded) +
-                ",rawId=window.atob(id.replace(/-/g,'+').replace(/_/g,'/').padEnd(Math.ceil(id.length/4)*4,'=')),removedId=" + JavaScriptString(encodedDelete) +
+                ",rawId=window.atob(id.replace(/-/g,'+').replace(/_/g,'/').padEnd(Math.ceil(id.length/4)*4,'=')),removedId=" + JavaScriptString(escapedId) +
                 ",phase=" + JavaScriptString(phase) +
                 ",repair=async()=>{const p=(async()=>{let q=null;for(const c of Object.values(window.__reactRouterContext?.stream?.controller?.[\"@tanstack/react-query\"]?.client?.queryCache?.queries?.values?.()||[])){if(JSON.stringify(c.queryKey).includes('threads/list')){q=c.queryKey;break;}};const c=window.__reactRouterContext.stream.controller['@tanstack/react-query'].client;await c.invalidateQueries(q?{queryKey:q}:{queryKey:['threads','list'],refetchType:'none'});for(let i=0;i<80;i++){if(!document.querySelector('[data-app-action-sidebar-thread-row],[data-app-action-sidebar-project-row]'))break;await new Promise(r=>setTimeout(r,50));}})();return await Promise.race([p,new Promise((_,x)=>setTimeout(()=>x(new Error('query-cache-repair-timeout')),1200))])};" +
                 "const sendAbsence=async()=>{let response=null,removedAt=0,ready=false;for(let attempt=0;attempt<12;attempt++){response=await window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',requestId:'remove-'+id+'-'+attempt+'-'+Date.now(),method:'DELETE',url:'/threads/'+removedId,body:'null'});const f=window.electronBridge.sendWorkerMessageFromView?.('desktop',{type:'fetch',requestId:'readiness-removed-'+attempt+'-'+Date.now(),method:'GET',url:'/threads/'+removedId});if(phase==='cached'){const probe=f.then(r=>({ok:true,r:r},e=>({ok:false,e:e})));const first=await probe;ready=first.ok&&first.r.status===404}else{let reads=0;for(let ms=0;ms<3200;ms+=200){const read=await Promise.race([probe,new Promise((_,x)=>setTimeout(()=>x(new Error('timeout')),700))]).catch(()=>({ok:false,timeout:true}));if(read.ok){reads=0;if(read.r.status===404){ready=true;await new Promise(r=>setTimeout(r,120));const confirm=await window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',requestId:'confirm-removed-'+attempt+'-'+Date.now(),method:'GET',url:'/threads/'+removedId});if(confirm.status!==404){ready=false;continue}}break}if(++reads>=3)break;await new Promise(r=>setTimeout(r,200));}}await f.catch(()=>null);if(response.status===204){if(ready)await repair();return{ok:true,status:response.status,body:response.body||'',readinessRepaired:ready};}if(response.status!==404&&response.status!==409)return response;if(response.status===409)await repair();const readback=await window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',requestId:'remove-read-'+id+'-'+attempt+'-'+Date.now(),method:'GET',url:'/threads/'+removedId});const read=JSON.parse(readback.body||'{}'),thread=read.thread||read.result?.thread||read.data?.thread;if(response.status===404||read.error==='thread-deleted'||(readback.status===404&&/^conv-/.test(String(thread?.id||''))))return response;}return response;};" +
                 "repair().catch(()=>null);const ready=" + (needsCacheRepair ? "null" : "await window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',requestId:'readiness-'+id+'-'+Date.now(),method:'GET',url:'/threads/'+removedId});") +
                 ";const absent=" + (absent ? "true" : "false") + ";const response=absent?await sendAbsence():await window.electronBridge.sendWorkerMessageFromView('desktop',{type:'fetch',requestId:'remove-'+id+'-'+Date.now(),method:'DELETE',url:'/threads/'+removedId,body:'null'});" +
                 "return{ok:response.status===204||(absent&&response.status===404)||(phase==='cached'&&response.status===409),status:response.status,body:response.body||'',readinessHydrate:ready?JSON.stringify(ready):null,readinessRepairError:ready===null?'deferred':null};})()";
-            Exception last = null;
+            Exception lastError = null;
             string detail = phase + " contextId=" + contextId;
             // The evaluation is tried twice with a 100 ms pause; a rejected result throws inside
             // the try and also gets a second attempt.
@@ -680,9 +678,9 @@ namespace CodexLauncher
                     }
                     else if (result != null && result.ContainsKey("value")) detail += " rawValue=" + PublicMessageSanitizer.Sanitize(Convert.ToString(result["value"]));
                     else detail += " result=" + PublicMessageSanitizer.Sanitize(_json.Serialize(evaluated));
-                    // Because absent is false in every call shown, acceptance depends only on the
-                    // script's ok flag.
-                    bool accepted = (trace != null && trace.ContainsKey("ok") ? Convert.ToBoolean(trace["ok"], System.Globalization.CultureInfo.InvariantCulture) : false)
+                    // A result is accepted only when the script's ok flag is set and absent is
+                    // false.
+                    bool accepted = trace != null && trace.ContainsKey("ok") && Convert.ToBoolean(trace["ok"], System.Globalization.CultureInfo.InvariantCulture)
                         && !absent;
                     if (!accepted && (!absent || trace != null))
                     {
@@ -695,20 +693,20 @@ namespace CodexLauncher
                 }
                 catch (Exception ex)
                 {
-                    last = ex;
+                    lastError = ex;
                     detail += " transport=" + ex.GetType().Name + ":" + PublicMessageSanitizer.Sanitize(ex.Message);
                     await Task.Delay(100).ConfigureAwait(false);
                 }
             }
-            WriteDeletionDiagnostic(threadId, detail, last ?? new InvalidOperationException(CodexEn.T(CodexEn.Mapping.S5, CodexEn.Mapping.P18)));
-            throw last ?? new InvalidOperationException(CodexEn.T(CodexEn.Mapping.S5, CodexEn.Mapping.P18));
+            WriteDeletionDiagnostic(threadId, detail, lastError ?? new InvalidOperationException(CodexEn.T(CodexEn.Mapping.S5, CodexEn.Mapping.P18)));
+            throw lastError ?? new InvalidOperationException(CodexEn.T(CodexEn.Mapping.S5, CodexEn.Mapping.P18));
         }
 
-        private async Task<Dictionary<string, object>> DeleteCodexThreadAsync(CdpClient client, int contextId, string rawId)
+        private async Task<Dictionary<string, object>> DeleteCodexThreadAsync(CdpClient client, int contextId, string encodedId)
         {
             // The key combines port, connection state, context and thread, so duplicate delete
             // requests for the same thread share one running job.
-            var key = (_port.ToString(System.Globalization.CultureInfo.InvariantCulture)) + "|" + (client == null || client.IsClosed ? "closed" : "open") + "|" + contextId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + rawId;
+            var key = (_port.ToString(System.Globalization.CultureInfo.InvariantCulture)) + "|" + (client == null || client.IsClosed ? "closed" : "open") + "|" + contextId.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + encodedId;
             Task<Dictionary<string, object>> task;
             lock (_deleteJobGate)
             {
@@ -716,7 +714,7 @@ namespace CodexLauncher
                 {
                     // The job is started inside the lock so two callers with the same key can
                     // never both start it.
-                    task = DeleteCodexThreadCoreAsync(client, contextId, rawId);
+                    task = DeleteCodexThreadCoreAsync(client, contextId, encodedId);
                     _deleteJobs[key] = task;
                 }
             }
@@ -736,21 +734,21 @@ namespace CodexLauncher
             }
         }
 
-        private async Task<Dictionary<string, object>> DeleteCodexThreadCoreAsync(CdpClient client, int contextId, string rawId)
+        private async Task<Dictionary<string, object>> DeleteCodexThreadCoreAsync(CdpClient client, int contextId, string encodedId)
         {
             // Make the backend delete the authority for pool and renderer.
             // Do not touch SQLite or archive files as a fallback.
             Dictionary<string, object> trace = null;
             // The "cached" phase is tried first; if it throws and the page is still open, the
             // "omitted" phase runs as a second attempt.
-            try { trace = await RequestNativeThreadDeletionAsync(client, contextId, rawId, "cached", false).ConfigureAwait(false); }
+            try { trace = await RequestNativeThreadDeletionAsync(client, contextId, encodedId, "cached", false).ConfigureAwait(false); }
             catch { trace = null; }
             // If the omitted phase then completes without throwing, ok becomes true through
             // omittedAccepted even though no status was recorded from it.
             bool omittedAccepted = trace == null && client != null && !client.IsClosed;
             if (omittedAccepted)
             {
-                try { trace = await RequestNativeThreadDeletionAsync(client, contextId, rawId, "omitted", false).ConfigureAwait(false); }
+                try { trace = await RequestNativeThreadDeletionAsync(client, contextId, encodedId, "omitted", false).ConfigureAwait(false); }
                 catch { omittedAccepted = false; }
             }
             Exception fetchError = null;
@@ -763,7 +761,7 @@ namespace CodexLauncher
                 if (!(bool)trace["ok"]) fetchError = new InvalidOperationException(CodexEn.T(CodexEn.Mapping.S5, CodexEn.Mapping.P19));
             }
             else if (!omittedAccepted) fetchError = new InvalidOperationException(CodexEn.T(CodexEn.Mapping.S5, CodexEn.Mapping.P20));
-            trace = new Dictionary<string, object>() { ["status"] = removedStatus, ["body"] = removedBody, ["ok"] = (trace != null && trace.ContainsKey("ok") ? (bool)trace["ok"] : false) || omittedAccepted, ["contextId"] = contextId, ["error"] = fetchError == null ? "" : PublicMessageSanitizer.Sanitize(fetchError),
+            trace = new Dictionary<string, object>() { ["status"] = removedStatus, ["body"] = removedBody, ["ok"] = (trace != null && trace.ContainsKey("ok") && (bool)trace["ok"]) || omittedAccepted, ["contextId"] = contextId, ["error"] = fetchError == null ? "" : PublicMessageSanitizer.Sanitize(fetchError),
                 ["readinessHydrateError"] = trace != null && trace.ContainsKey("readinessHydrateError") ? Convert.ToString(trace["readinessHydrateError"]) : null };
             return trace;
         }
@@ -772,12 +770,10 @@ namespace CodexLauncher
         {
             try
             {
-                bool lockToken = false;
-                try
+                // The delete gate also serializes log writes, so rotation and appends from
+                // concurrent deletions do not interleave.
+                lock (_deleteJobGate)
                 {
-                    // The delete gate also serializes log writes, so rotation and appends from
-                    // concurrent deletions do not interleave.
-                    Monitor.Enter(_deleteJobGate, ref lockToken);
                     Directory.CreateDirectory(AppPaths.LocalRoot);
                     string path = Path.Combine(AppPaths.LocalRoot, "conversation-deletion.log");
                     // Past 262144 bytes the log is rotated to a single .previous file, bounding
@@ -792,10 +788,6 @@ namespace CodexLauncher
                         threadId + " " + stage + (error == null ? " ok" : " " +
                         error.GetType().Name + " " + PublicMessageSanitizer.Sanitize(error.Message).Replace('\r', ' ').Replace('\n', ' ')) + Environment.NewLine,
                         new UTF8Encoding(false));
-                }
-                finally
-                {
-                    if (lockToken) Monitor.Exit(_deleteJobGate);
                 }
             }
             catch
@@ -814,10 +806,10 @@ namespace CodexLauncher
             if (name != CdpClient.BindingName || payload == null) return;
             try
             {
-                var p = _json.DeserializeObject(payload) as Dictionary<string, object>;
-                if (p == null) return;
-                var type = Convert.ToString(p.ContainsKey("type") ? p["type"] : "");
-                var body = p.ContainsKey("body") ? p["body"] as Dictionary<string, object> : null;
+                var message = _json.DeserializeObject(payload) as Dictionary<string, object>;
+                if (message == null) return;
+                var type = Convert.ToString(message.ContainsKey("type") ? message["type"] : "");
+                var body = message.ContainsKey("body") ? message["body"] as Dictionary<string, object> : null;
                 if (type == "refresh-balance")
                 {
                     QueueOverlayBalanceRefresh(client);
@@ -869,7 +861,7 @@ namespace CodexLauncher
                     if (trace != null && trace.ContainsKey("body")) lastBody = Convert.ToString(trace["body"]);
                     // When no error was thrown the trace is the one built in the core method,
                     // which always contains an ok key.
-                    bool accepted = error == null ? (bool)trace["ok"] : false;
+                    bool accepted = error == null && (bool)trace["ok"];
                     string liveRepairError = trace != null && trace.ContainsKey("readinessHydrateError")
                         ? Convert.ToString(trace["readinessHydrateError"]) : null;
                     if (!string.IsNullOrWhiteSpace(liveRepairError) || (trace != null && trace.ContainsKey("readinessHydrate") && trace["readinessHydrate"] != null &&
@@ -882,7 +874,7 @@ namespace CodexLauncher
                         ["deletionTransportStatus"] = trace != null && trace.ContainsKey("status") ? trace["status"] : null,
                         ["deletionTransportBody"] = trace != null && trace.ContainsKey("body") ? trace["body"] : null,
                         ["error"] = accepted ? null : "delete_failed",
-                        ["reason"] = accepted ? null : PublicMessageSanitizer.SanitizeByteString(Convert.ToString(lastBody)), ["diagnostic"] = trace != null && trace.ContainsKey("error") ? trace["error"] : null, ["contextId"] = contextId, ["removedConnectionId"] = contextId,
+                        ["reason"] = accepted ? null : PublicMessageSanitizer.SanitizeByteString(lastBody), ["diagnostic"] = trace != null && trace.ContainsKey("error") ? trace["error"] : null, ["contextId"] = contextId, ["removedConnectionId"] = contextId,
                         ["readinessHydrateError"] = trace != null && trace.ContainsKey("readinessHydrateError") ? trace["readinessHydrateError"] : null };
                     await client.EvaluateAsync("window.__codexLinkResponse && window.__codexLinkResponse(" + _json.Serialize(response) + ")", contextId, CancellationToken.None, 8000).ConfigureAwait(false);
                     return;
@@ -894,16 +886,16 @@ namespace CodexLauncher
             }
         }
 
-        private async void OnNetworkEvent(string method, Dictionary<string, object> p)
+        private async void OnNetworkEvent(string method, Dictionary<string, object> parameters)
         {
             try
             {
                 CdpClient client = _client;
-                if (client == null || p == null) return;
+                if (client == null || parameters == null) return;
                 if (method == "Network.requestWillBeSent")
                 {
-                    var request = p.ContainsKey("request") ? p["request"] as Dictionary<string, object> : null;
-                    var requestId = Convert.ToString(p.ContainsKey("requestId") ? p["requestId"] : "");
+                    var request = parameters.ContainsKey("request") ? parameters["request"] as Dictionary<string, object> : null;
+                    var requestId = Convert.ToString(parameters.ContainsKey("requestId") ? parameters["requestId"] : "");
                     var url = request != null && request.ContainsKey("url") ? Convert.ToString(request["url"]) : "";
                     if (!string.IsNullOrWhiteSpace(requestId) && !string.IsNullOrWhiteSpace(url))
                     {
@@ -912,7 +904,7 @@ namespace CodexLauncher
                     return;
                 }
                 if (method != "Network.loadingFinished") return;
-                var finishedRequestId = Convert.ToString(p.ContainsKey("requestId") ? p["requestId"] : "");
+                var finishedRequestId = Convert.ToString(parameters.ContainsKey("requestId") ? parameters["requestId"] : "");
                 string finishedUrl;
                 bool known;
                 // The URL entry is removed as it is consumed, so the request map only holds
@@ -929,16 +921,16 @@ namespace CodexLauncher
                 // Only finished responses whose URL contains a usage path are read; the body is
                 // then handed to the page to parse.
                 if (!(finishedUrl.IndexOf("backend-api/wham/usage", System.StringComparison.OrdinalIgnoreCase) >= 0 || finishedUrl.IndexOf("/usage", System.StringComparison.OrdinalIgnoreCase) >= 0)) return;
-                var enc = Convert.ToString(p.ContainsKey("encodedDataLength") ? p["encodedDataLength"] : 0);
+                var encodedDataLength = Convert.ToString(parameters.ContainsKey("encodedDataLength") ? parameters["encodedDataLength"] : 0);
                 {
-                    var probe = client.SendAsync("Network.getResponseBody", new Dictionary<string, object>() { ["requestId"] = finishedRequestId }, CancellationToken.None, 1600);
+                    var bodyRequest = client.SendAsync("Network.getResponseBody", new Dictionary<string, object>() { ["requestId"] = finishedRequestId }, CancellationToken.None, 1600);
                     // The body read is abandoned after 1700 ms so a slow reply cannot keep this
                     // handler pending indefinitely.
-                    if (await Task.WhenAny(probe, Task.Delay(1700)).ConfigureAwait(false) != probe) return;
-                    var res = await probe.ConfigureAwait(false);
-                    var body = Convert.ToString(res.ContainsKey("body") ? res["body"] : "");
-                    bool b64 = res.ContainsKey("base64Encoded") && Convert.ToBoolean(res["base64Encoded"], System.Globalization.CultureInfo.InvariantCulture);
-                    var args = new Dictionary<string, object>() { ["url"] = finishedUrl, ["body"] = body, ["base64Encoded"] = b64, ["encodedDataLength"] = Convert.ToInt64(enc), ["ts"] = DateTime.Now.ToString("o") };
+                    if (await Task.WhenAny(bodyRequest, Task.Delay(1700)).ConfigureAwait(false) != bodyRequest) return;
+                    var bodyResult = await bodyRequest.ConfigureAwait(false);
+                    var body = Convert.ToString(bodyResult.ContainsKey("body") ? bodyResult["body"] : "");
+                    bool base64Encoded = bodyResult.ContainsKey("base64Encoded") && Convert.ToBoolean(bodyResult["base64Encoded"], System.Globalization.CultureInfo.InvariantCulture);
+                    var args = new Dictionary<string, object>() { ["url"] = finishedUrl, ["body"] = body, ["base64Encoded"] = base64Encoded, ["encodedDataLength"] = Convert.ToInt64(encodedDataLength), ["ts"] = DateTime.Now.ToString("o") };
                     await client.EvaluateAsync("window.__codexLinkCaptureUsage && window.__codexLinkCaptureUsage(" + _json.Serialize(args) + ")", null, CancellationToken.None, 8000).ConfigureAwait(false);
                 }
             }
@@ -956,8 +948,7 @@ namespace CodexLauncher
                 for (int i = logs.Count - 1; i >= 0; i--)
                 {
                     var log = logs[i];
-                    object logIdObj = log.ContainsKey("id") ? log["id"] : "";
-                    string logId = Convert.ToString(logIdObj);
+                    string logId = Convert.ToString(log.ContainsKey("id") ? log["id"] : "");
                     if (string.IsNullOrEmpty(logId))
                     {
                         // Logs without an id get a composite key of created_at, totalTokens and
@@ -972,7 +963,7 @@ namespace CodexLauncher
                     // 鉴别信号：仅推送与本次运行相关的日志。
                     // 创建时间早于当前 5 分钟以上的积压日志不推送。
                     long logCreated = 0;
-                    try{object lcObj=log.ContainsKey("created_at")?log["created_at"]:(object)0;logCreated=Convert.ToInt64(lcObj);}catch{}
+                    try{logCreated=Convert.ToInt64(log.ContainsKey("created_at")?log["created_at"]:0);}catch{}
                     long nowSec = (long)(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds;
                     // Logs created more than 300 seconds ago are marked as seen without being
                     // shown. For example, a log created at 1000 is skipped once the current time
@@ -981,19 +972,16 @@ namespace CodexLauncher
                     if (logCreated>0 && nowSec-logCreated>300){_pushedLogIds.Add(logId);continue;}
 
                     long inputTokens = 0, outputTokens = 0, totalTokens = 0;
-                    try { object ituObj = log.ContainsKey("inputTokens") ? log["inputTokens"] : (object)0; inputTokens = Convert.ToInt64(ituObj); } catch {}
-                    try { object otuObj = log.ContainsKey("outputTokens") ? log["outputTokens"] : (object)0; outputTokens = Convert.ToInt64(otuObj); } catch {}
-                    try { object tuObj = log.ContainsKey("totalTokens") ? log["totalTokens"] : (object)0; totalTokens = Convert.ToInt64(tuObj); } catch {}
+                    try { inputTokens = Convert.ToInt64(log.ContainsKey("inputTokens") ? log["inputTokens"] : 0); } catch {}
+                    try { outputTokens = Convert.ToInt64(log.ContainsKey("outputTokens") ? log["outputTokens"] : 0); } catch {}
+                    try { totalTokens = Convert.ToInt64(log.ContainsKey("totalTokens") ? log["totalTokens"] : 0); } catch {}
                     // A total of 0 or less is rebuilt from its parts. For example, 120 input and
                     // 30 output give a total of 150.
                     if (totalTokens <= 0) totalTokens = inputTokens + outputTokens;
 
-                    object modelObj = log.ContainsKey("model") ? log["model"] : "";
-                    var model = Convert.ToString(modelObj);
-                    object costObj = log.ContainsKey("costText") ? log["costText"] : "结算中…";
-                    var pendingCostText = Convert.ToString(costObj);
-                    object balObj = log.ContainsKey("balanceText") ? log["balanceText"] : (_account.State.BalanceText ?? "$--");
-                    var balText = Convert.ToString(balObj);
+                    var model = Convert.ToString(log.ContainsKey("model") ? log["model"] : "");
+                    var pendingCostText = Convert.ToString(log.ContainsKey("costText") ? log["costText"] : "结算中…");
+                    var balanceText = Convert.ToString(log.ContainsKey("balanceText") ? log["balanceText"] : (_account.State.BalanceText ?? "$--"));
                     // 显式等待推送口令：花费虽仍「结算中…」但 Token 已解析时依然要推送，让卡片先亮起来。
                     bool tokensReady = totalTokens > 0 || inputTokens > 0 || outputTokens > 0;
                     // A log with no token counts and a cost that is still pending or empty is not
@@ -1008,23 +996,22 @@ namespace CodexLauncher
                     // A dropped id that returns within the 300-second window can be shown again.
                     if (_pushedLogIds.Count > 200)
                     {
-                        var arr = new List<string>(_pushedLogIds);
-                        for (int k = 0; k < 50 && k < arr.Count; k++) _pushedLogIds.Remove(arr[k]);
+                        var ids = new List<string>(_pushedLogIds);
+                        for (int k = 0; k < 50 && k < ids.Count; k++) _pushedLogIds.Remove(ids[k]);
                     }
 
                     var usageObj = new Dictionary<string, object>();
                     usageObj.Add("input_tokens", inputTokens);
                     usageObj.Add("output_tokens", outputTokens);
                     usageObj.Add("total_tokens", totalTokens > 0 ? totalTokens : inputTokens + outputTokens);
-                    var normalized = usageObj;
                     var display = new Dictionary<string, object>();
                     display.Add("costText", pendingCostText);
-                    display.Add("balanceText", balText);
+                    display.Add("balanceText", balanceText);
                     display.Add("costReady", costReady);
                     display.Add("logId", logId);
 
                     var expr = "(function(){try{if(typeof window.__codexLauncherShowUsage==='function'){window.__codexLauncherShowUsage(" +
-                        _json.Serialize(normalized) + "," + _json.Serialize(model) + "," + _json.Serialize(display) + ");return 'shown';}return 'no-fn';}catch(e){return 'err:'+String(e);}})();";
+                        _json.Serialize(usageObj) + "," + _json.Serialize(model) + "," + _json.Serialize(display) + ");return 'shown';}return 'no-fn';}catch(e){return 'err:'+String(e);}})();";
                     await client.EvaluateAsync(expr).ConfigureAwait(false);
                 }
 
@@ -1098,7 +1085,7 @@ namespace CodexLauncher
                     var absent = prepare.ContainsKey("absent") && Convert.ToBoolean(prepare["absent"]);
 
                     step = "删除 Codex 对话";
-                    var nativeResult = await RequestNativeThreadDeletionAsync(client, contextId, threadId, "finish", absent).ConfigureAwait(false);
+                    await RequestNativeThreadDeletionAsync(client, contextId, threadId, "finish", absent).ConfigureAwait(false);
                     // Set only after the "finish" request returns, so a later cleanup failure
                     // reports nativeDeleted as true.
                     nativeDeleted = true;
@@ -1122,7 +1109,7 @@ namespace CodexLauncher
                 var clients = AdditionalPageClients().Concat(new[] { _client }).Where((p) => p != null).Distinct();
                 // Marking is best effort; an unreachable page must not turn a completed deletion
                 // into a failure.
-                foreach (var client2 in clients) { try { await client2.EvaluateAsync(markJs).ConfigureAwait(false); } catch { } }
+                foreach (var page in clients) { try { await page.EvaluateAsync(markJs).ConfigureAwait(false); } catch { } }
                 _log("对话记录已永久删除并完成本地清理。", "ok");
                 WriteDeletionDiagnostic(threadId, "完成", null);
                 return new Dictionary<string, object> { { "ok", true }, { "threadId", threadId } };

@@ -118,7 +118,7 @@ namespace App.Tests
                 "{\"type\":\"event_msg\",\"payload\":{\"type\":\"token_count\",\"info\":{\"last_token_usage\":{\"total_tokens\":30000},\"model_context_window\":200000}}}");
             Thread(id, rollout);
 
-            var snapshot = CdpInjectorService.ReadContextSnapshotForTests(Home, id.ToUpperInvariant());
+            var snapshot = CdpInjectorService.ReadContextSnapshot(Home, id.ToUpperInvariant());
             Assert.Equal(true, snapshot["available"]);
             Assert.Equal(30000L, snapshot["usedTokens"]);
             Assert.Equal(85, snapshot["remainingPercent"]);
