@@ -1071,7 +1071,7 @@ namespace CodexLauncher
                 var deletion = new ConversationDeletionService(codexHome);
                 ConversationOperationLease lease = null;
                 try {
-                    lease = await Task.Run(() => deletion.TryAcquireOperation()).ConfigureAwait(false);
+                    lease = await Task.Run(() => deletion.AcquireOperation()).ConfigureAwait(false);
                     step = "读取本地记录";
                     var paths = await Task.Run(() => deletion.CapturePaths(threadId)).ConfigureAwait(false);
                     step = "停止对话写入";

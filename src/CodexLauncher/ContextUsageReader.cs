@@ -45,9 +45,9 @@ namespace CodexLauncher
         }
         private static string FindSession(string root, string threadId)
         {
-            foreach (string surface in new[] { "sessions", "archived_sessions" })
+            foreach (string directoryName in new[] { "sessions", "archived_sessions" })
             {
-                string folder = Path.Combine(root, surface);
+                string folder = Path.Combine(root, directoryName);
                 if (!Directory.Exists(folder)) continue;
                 // With several matches, the most recently written file wins.
                 string match = Directory.EnumerateFiles(folder, "*" + threadId + ".jsonl", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
@@ -72,7 +72,7 @@ namespace CodexLauncher
         }
         private static Dictionary<string, object> ReadSession(string path, string threadId)
         {
-            bool task = false;
+            bool active = false;
             // Shared read/write/delete lets the assistant keep appending or moving the log while
             // it is read.
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -94,7 +94,7 @@ namespace CodexLauncher
                 string type = Text(payload, "type");
                 // Any sign of activity, even without a usage row, turns the final result into
                 // usage_pending instead of empty.
-                if (type == "task_started" || type == "user_message" || type == "agent_message") task = true;
+                if (type == "task_started" || type == "user_message" || type == "agent_message") active = true;
                 if (type != "token_count") continue;
                 Dictionary<string, object> info = Map(payload, "info"); if (info == null) continue;
                 Dictionary<string, object> usage = Map(info, "last_token_usage") ?? Map(info, "last");
@@ -111,7 +111,7 @@ namespace CodexLauncher
                 return new Dictionary<string, object> { { "available", true }, { "threadId", threadId }, { "state", "ready" }, { "source", "session" }, { "usedTokens", used }, { "contextWindow", window }, { "remainingTokens", window - used }, { "remainingPercent", 100 - (int)Math.Round(used * 100d / window, MidpointRounding.AwayFromZero) } };
             }
             // With no activity at all the state is reported as empty rather than syncing.
-            Dictionary<string, object> pending = Pending(threadId, task ? "usage_pending" : "empty"); if (!task) pending["state"] = "empty";
+            Dictionary<string, object> pending = Pending(threadId, active ? "usage_pending" : "empty"); if (!active) pending["state"] = "empty";
             return pending;
         }
         /// <summary>
@@ -121,7 +121,7 @@ namespace CodexLauncher
         /// </summary>
         private static IEnumerable<string> ReadLinesBackwards(FileStream stream)
         {
-            byte[] buffer = new byte[65536]; List<byte> line = new List<byte>(); long position = stream.Length; bool trim = false;
+            byte[] buffer = new byte[65536]; List<byte> line = new List<byte>(); long position = stream.Length; bool oversized = false;
             while (position > 0)
             {
                 int count = (int)Math.Min(buffer.Length, position), read = 0;
@@ -135,18 +135,18 @@ namespace CodexLauncher
                     {
                         // A line flagged as oversized is dropped whole rather than yielded as a
                         // fragment; the flag resets at each newline.
-                        if (!trim && line.Count > 0) { byte[] bytes = line.ToArray(); Array.Reverse(bytes); yield return Encoding.UTF8.GetString(bytes).TrimEnd('\r'); }
-                        line.Clear(); trim = false;
+                        if (!oversized && line.Count > 0) { byte[] bytes = line.ToArray(); Array.Reverse(bytes); yield return Encoding.UTF8.GetString(bytes).TrimEnd('\r'); }
+                        line.Clear(); oversized = false;
                     }
-                    else if (!trim)
+                    else if (!oversized)
                     {
                         // Caps a single line at 262144 bytes so one huge record cannot grow memory
                         // without bound.
-                        if (line.Count >= 262144) { line.Clear(); trim = true; } else line.Add(value);
+                        if (line.Count >= 262144) { line.Clear(); oversized = true; } else line.Add(value);
                     }
                 }
             }
-            if (!trim && line.Count > 0) { byte[] bytes = line.ToArray(); Array.Reverse(bytes); yield return Encoding.UTF8.GetString(bytes).TrimEnd('\r'); }
+            if (!oversized && line.Count > 0) { byte[] bytes = line.ToArray(); Array.Reverse(bytes); yield return Encoding.UTF8.GetString(bytes).TrimEnd('\r'); }
         }
         private static Dictionary<string, object> Pending(string threadId, string reason) => new Dictionary<string, object> { { "available", false }, { "threadId", threadId }, { "state", "syncing" }, { "reason", reason } };
         private static Dictionary<string, object> Map(Dictionary<string, object> data, string key) { object value; return data.TryGetValue(key, out value) ? value as Dictionary<string, object> : null; }

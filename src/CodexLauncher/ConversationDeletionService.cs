@@ -273,10 +273,10 @@ namespace CodexLauncher {
             string line;
             while ((line = reader.ReadLine()) != null) {
                 if (line.IndexOf("attachments", StringComparison.OrdinalIgnoreCase) < 0 && line.IndexOf("generated_images", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                object root;
-                try { root = _json.DeserializeObject(line); }
+                object record;
+                try { record = _json.DeserializeObject(line); }
                 catch (ArgumentException) { throw new InvalidDataException("附件引用尚未写完整，请稍后重试。"); }
-                CollectAssetReferences(root, "", assets);
+                CollectAssetReferences(record, "", assets);
             }
         }
 
@@ -382,10 +382,10 @@ namespace CodexLauncher {
             bool sawOwnerColumn = false;
             foreach (var table in SqliteNative.QueryStrings(path, "SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%';")) {
                 var columns = Columns(path, table);
-                var owner = columns.Where(c => c == "thread_id" || c == "conversation_id" || c == "parent_thread_id" || c == "child_thread_id" || c == "target_thread_id" || (c == "id" && table == "threads") || (c == "job_key" && table == "jobs")).ToList();
-                if (owner.Count == 0) continue;
+                var ownerColumns = columns.Where(c => c == "thread_id" || c == "conversation_id" || c == "parent_thread_id" || c == "child_thread_id" || c == "target_thread_id" || (c == "id" && table == "threads") || (c == "job_key" && table == "jobs")).ToList();
+                if (ownerColumns.Count == 0) continue;
                 sawOwnerColumn = true;
-                string predicate = "(" + string.Join(" OR ", owner.Select(c => Identifier(c) + " COLLATE NOCASE IN (" + values + ")")) + ")";
+                string predicate = "(" + string.Join(" OR ", ownerColumns.Select(c => Identifier(c) + " COLLATE NOCASE IN (" + values + ")")) + ")";
                 // Rows tied to another host are never touched, even when their thread id matches.
                 if (columns.Contains("host_id")) predicate += " AND host_id='local'";
                 if (columns.Contains("host_key")) predicate += " AND (host_key='local' OR host_key LIKE 'local:%')";
@@ -576,16 +576,16 @@ namespace CodexLauncher {
         /// separators.
         /// </summary>
         private string Relative(string path) { return path.Substring(_home.Length + 1).Replace('\\', '/'); }
-        private static HashSet<string> Columns(string database, string table) { var columns = new HashSet<string>(SqliteNative.QueryStrings(database, "SELECT name FROM pragma_table_info(" + Literal(table) + ");"), StringComparer.OrdinalIgnoreCase); return columns; }
+        private static HashSet<string> Columns(string database, string table) { return new HashSet<string>(SqliteNative.QueryStrings(database, "SELECT name FROM pragma_table_info(" + Literal(table) + ");"), StringComparer.OrdinalIgnoreCase); }
         private static string Literal(string value) { return "'" + value.Replace("'", "''") + "'"; }
         private static string Identifier(string value) { return "\"" + value.Replace("\"", "\"\"") + "\""; }
 
         internal static void AtomicWrite(string path, string text, string root, string expectedText = null) {
             EnsureSafe(path, root);
-            string temporaryRoot = Path.GetDirectoryName(path);
+            string directory = Path.GetDirectoryName(path);
             // The temporary file is created beside the target, so File.Replace stays on the same
             // volume. CreateNew fails instead of overwriting if the random name already exists.
-            string temp = Path.Combine(temporaryRoot, ".w-" + Guid.NewGuid().ToString("N").Substring(0, 12));
+            string temp = Path.Combine(directory, ".w-" + Guid.NewGuid().ToString("N").Substring(0, 12));
             EnsureSafe(temp, root);
             try {
                 using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -659,7 +659,7 @@ namespace CodexLauncher {
         /// Only one deletion runs on a Codex home at a time, across processes. A second attempt
         /// fails with the sharing or lock violation while the lease is held.
         /// </summary>
-        internal ConversationOperationLease TryAcquireOperation() {
+        internal ConversationOperationLease AcquireOperation() {
             string file = Path.Combine(_home, LeaseName);
             EnsureSafe(file, _home);
             return new ConversationOperationLease(file);

@@ -130,11 +130,11 @@ namespace CodexLauncher
                 }
                 if (rc != SQLITE_OK)
                 {
-                    string e = PtrToUtf8(msg);
+                    string message = PtrToUtf8(msg);
                     // The message text belongs to SQLite, so it is copied first and then released
                     // with sqlite3_free.
                     if (msg != IntPtr.Zero) sqlite3_free(msg);
-                    throw new Exception("sqlite exec failed, rc=" + rc + ", " + e);
+                    throw new Exception("sqlite exec failed, rc=" + rc + ", " + message);
                 }
             }
             finally { sqlite3_close(db); }
@@ -146,7 +146,7 @@ namespace CodexLauncher
         public static List<string> QueryStrings(string dbPath, string sql)
         {
             EnsureInitialized();
-            List<string> value = new List<string>();
+            List<string> rows = new List<string>();
             IntPtr db; IntPtr pPath = AllocUtf8z(dbPath);
             int rc;
             try
@@ -176,15 +176,14 @@ namespace CodexLauncher
                 {
                     while ((rc = sqlite3_step(stmt)) == SQLITE_ROW)
                     {
-                        IntPtr x = sqlite3_column_text(stmt, 0);
-                        value.Add(PtrToUtf8(x));
+                        rows.Add(PtrToUtf8(sqlite3_column_text(stmt, 0)));
                     }
                     if (rc != SQLITE_DONE) throw new Exception("sqlite query failed, rc=" + rc + ", " + PtrToUtf8(sqlite3_errmsg(db)));
                 }
                 finally { sqlite3_finalize(stmt); }
             }
             finally { sqlite3_close(db); }
-            return value;
+            return rows;
         }
 
         /// <summary>

@@ -64,9 +64,9 @@ namespace App.Tests
             // The steps CdpInjectorService.DeleteNativeThreadAsync runs around the page's own delete.
             var deletion = new ConversationDeletionService(Home);
             Assert.Equal(new[] { "sessions/2025/01/02/" + Path.GetFileName(ra) }, deletion.CollectPathsFromDatabase(a, new List<string>()));
-            using (deletion.TryAcquireOperation())
+            using (deletion.AcquireOperation())
             {
-                Assert.ThrowsAny<IOException>(() => deletion.TryAcquireOperation());
+                Assert.ThrowsAny<IOException>(() => deletion.AcquireOperation());
                 var paths = deletion.CapturePaths(a);
                 deletion.MarkDeleted(a, paths);
                 paths = deletion.CapturePaths(a);
@@ -78,7 +78,7 @@ namespace App.Tests
                 Assert.DoesNotContain(deletion.CapturePaths(a), p => !paths.Contains(p));
                 deletion.MarkCompleted(a);
             }
-            deletion.TryAcquireOperation().Dispose();
+            deletion.AcquireOperation().Dispose();
 
             Assert.False(File.Exists(ra) || File.Exists(own) || Directory.Exists(Path.GetDirectoryName(own)));
             Assert.True(File.Exists(rb) && File.Exists(shared));
