@@ -265,7 +265,7 @@ namespace AILink
             // Falls back to the main window when there is no visible popup or the popup has
             // extended style WS_EX_NOACTIVATE (0x08000000, read via index -20, GWL_EXSTYLE), which
             // should not be given focus.
-            if (target == IntPtr.Zero || !Native.IsWindowVisible(target) || (((IntPtr)Native.GetWindowLongPtr(target, -20)).ToInt64() & 0x08000000L) != 0)
+            if (target == IntPtr.Zero || !Native.IsWindowVisible(target) || (Native.GetWindowLongPtr(target, -20).ToInt64() & 0x08000000L) != 0)
                 target = _display.NativeHandle;
             _display.Activate();
             Native.BringWindowToTop(target);

@@ -25,11 +25,12 @@ internal static class Native {
   private static extern int DwmSetWindowAttribute(IntPtr window, int attribute, ref int value, int size);
 
   /// <summary>
-  /// Sets DWM window attribute 33 to 2 and attribute 38 to 3, using the numbers as they stand here.
-  /// Systems whose dwmapi lacks the DLL or the entry point just keep a plain window.
+  /// Asks DWM for round corners (attribute 33, DWMWA_WINDOW_CORNER_PREFERENCE, value 2) and the
+  /// acrylic backdrop (attribute 38, DWMWA_SYSTEMBACKDROP_TYPE, value 3). Systems whose dwmapi lacks
+  /// the DLL or the entry point just keep a plain window.
   /// </summary>
   internal static void ApplyGlass(Form form) {
-    try { int center = 2; DwmSetWindowAttribute(form.Handle, 33, ref center, sizeof(int)); int blur = 3; DwmSetWindowAttribute(form.Handle, 38, ref blur, sizeof(int)); }
+    try { int corner = 2; DwmSetWindowAttribute(form.Handle, 33, ref corner, sizeof(int)); int backdrop = 3; DwmSetWindowAttribute(form.Handle, 38, ref backdrop, sizeof(int)); }
     catch (DllNotFoundException) { } catch (EntryPointNotFoundException) { }
   }
 }

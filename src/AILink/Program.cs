@@ -98,9 +98,8 @@ namespace AILink {
                             // unhandled.
                             if (stack.Contains("Microsoft.Web.WebView2") && (error.Exception is InvalidOperationException || error.Exception is System.Runtime.InteropServices.COMException)) error.Handled = true;
                         };
-                        EventHandler waitForShow = null;
                         using (Shell shell = new Shell(args)) using (System.Windows.Forms.Timer bridge = new System.Windows.Forms.Timer { Interval = 150 }) {
-                        bridge.Tick += waitForShow = delegate {
+                        bridge.Tick += delegate {
                             // The events are polled on the UI thread every 150 ms, so Restore and
                             // ExitApplication always run on the thread that owns the form.
                             if (shutdown.WaitOne(0)) { shell.ExitApplication(); return; }

@@ -42,8 +42,8 @@ namespace CodexLauncher
         {
             lock (_gate)
             {
-                // Captured before migration, so liveHasSession below reflects the current
-                // auth.json.
+                // Captured before migration, so hasOfficialLogin below includes a login in the
+                // current auth.json.
                 bool changed = CaptureOfficialAuthFromLive(false);
 
                 // Legacy CC Switch profiles are removed once; after schema version 2 they are kept
@@ -60,9 +60,9 @@ namespace CodexLauncher
                     // On the first run the mode follows the provider currently
                     // configured; without one, an existing official login decides.
                     string provider = ReadCurrentModelProvider();
-                    bool liveHasSession = !string.IsNullOrWhiteSpace(_state.OfficialAuthBase64);
+                    bool hasOfficialLogin = !string.IsNullOrWhiteSpace(_state.OfficialAuthBase64);
                     _state.OfficialMode = IsOfficialProvider(provider) ||
-                        (string.IsNullOrWhiteSpace(provider) && liveHasSession);
+                        (string.IsNullOrWhiteSpace(provider) && hasOfficialLogin);
                     _state.MigrationCompleted = true;
                     changed = true;
                 }
@@ -426,14 +426,14 @@ namespace CodexLauncher
             // Only an auth.json that already holds an official login is kept as-is. An API-key
             // auth left by a previous API profile is dropped here, so that key does not stay in
             // auth.json under official mode.
-            byte[] oldAuthBytes = IsOfficialAuth(oldAuth) ? oldAuth : null;
+            byte[] liveOfficialAuth = IsOfficialAuth(oldAuth) ? oldAuth : null;
 
             // A live official login is kept; otherwise the saved session is
             // restored when requested, else auth.json is removed.
             byte[] authBytes;
-            if (oldAuthBytes != null)
+            if (liveOfficialAuth != null)
             {
-                authBytes = oldAuthBytes;
+                authBytes = liveOfficialAuth;
             }
             else if (restoreSavedLogin && !string.IsNullOrWhiteSpace(_state.OfficialAuthBase64))
             {
@@ -558,8 +558,8 @@ namespace CodexLauncher
             }
             object tokens;
             return auth.TryGetValue("tokens", out tokens) &&
-                tokens is Dictionary<string, object> &&
-                ((Dictionary<string, object>)tokens).Count > 0;
+                tokens is Dictionary<string, object> map &&
+                map.Count > 0;
         }
 
         // -------------------------------------------------------- vault

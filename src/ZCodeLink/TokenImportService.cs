@@ -81,30 +81,30 @@ namespace ZCodeLink {
 
             // The list is read again after creation because the POST response is not used for ids;
             // every target, reused or new, must be found by exact name here or the import stops.
-            List<Dictionary<string, object>> all2 = await ListAllTokensAsync().ConfigureAwait(false);
-            var kept = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> refreshed = await ListAllTokensAsync().ConfigureAwait(false);
+            var resolved = new List<Dictionary<string, object>>();
             var ids = new List<object>();
             foreach (string[] t in TokenTargets) {
-                Dictionary<string, object> found = FindByName(all2, t[0]);
+                Dictionary<string, object> found = FindByName(refreshed, t[0]);
                 if (found == null) throw new InvalidOperationException("创建后未找到令牌: " + t[0]);
                 long id = GetLong(found, "id");
                 ids.Add(id);
-                kept.Add(new Dictionary<string, object> {
+                resolved.Add(new Dictionary<string, object> {
                     {"id", id}, {"name", t[0]}, {"group", t[1]},
                 });
             }
 
             _log("正在批量获取密钥…", "info");
             var body = new Dictionary<string, object> { {"ids", ids.ToArray()} };
-            Dictionary<string, object> batchResp = null;
+            Dictionary<string, object> keysResponse = null;
             Exception batchError = null;
             try {
                 // Key lookup goes through one batch call first; any exception or a null result
                 // sends every id through a per-token request instead, so one failed batch call
                 // does not abort the import.
-                batchResp = await _account.RequestJsonAsync("POST", "/api/token/batch/keys", body).ConfigureAwait(false);
+                keysResponse = await _account.RequestJsonAsync("POST", "/api/token/batch/keys", body).ConfigureAwait(false);
             } catch (Exception ex) { batchError = ex; }
-            if (batchResp == null) {
+            if (keysResponse == null) {
                 _log("批量获取密钥失败，改用逐个获取：" + PublicMessageSanitizer.ToChinese((batchError == null ? "未知错误" : batchError.Message)), "info");
                 var perIdKeys = new Dictionary<string, object>();
                 foreach (object idObj in ids) {
@@ -119,27 +119,27 @@ namespace ZCodeLink {
                 }
                 // The per-id results are wrapped under "keys" so the extraction below treats both
                 // paths the same way.
-                batchResp = new Dictionary<string, object> { { "keys", perIdKeys } };
+                keysResponse = new Dictionary<string, object> { { "keys", perIdKeys } };
             }
 
             // The batch response may hold keys under "keys", under "value", or at the top level;
             // the first present wins and the whole response is the last resort.
             object keysObj = null;
-            if (batchResp.ContainsKey("keys")) keysObj = batchResp["keys"];
-            else if (batchResp.ContainsKey("value")) keysObj = batchResp["value"];
-            else keysObj = batchResp;
+            if (keysResponse.ContainsKey("keys")) keysObj = keysResponse["keys"];
+            else if (keysResponse.ContainsKey("value")) keysObj = keysResponse["value"];
+            else keysObj = keysResponse;
 
             var imported = new List<Dictionary<string, object>>();
-            foreach (Dictionary<string, object> k in kept) {
-                string apiKey = PickKey(keysObj, k);
+            foreach (Dictionary<string, object> target in resolved) {
+                string apiKey = PickKey(keysObj, target);
                 // Values of "sk" or "sk-" carry no secret beyond the prefix and are treated as
                 // empty.
                 if (string.IsNullOrWhiteSpace(apiKey) || apiKey == "sk" || apiKey == "sk-") {
-                    _log("跳过空密钥: " + k["name"], "error");
+                    _log("跳过空密钥: " + target["name"], "error");
                     continue;
                 }
-                k["key"] = NormalizeApiKey(apiKey);
-                imported.Add(k);
+                target["key"] = NormalizeApiKey(apiKey);
+                imported.Add(target);
             }
             // Nothing is returned unless every target produced a key, so callers never receive a
             // partial set.

@@ -123,7 +123,7 @@ namespace ZCodeLink
         {
             if (!IsOfficialDownload(address))
             {
-                throw new ZCodeDownloadException("ZCode 下载地址不是官方 Windows x64 安装包。", 0);
+                throw new ZCodeDownloadException("ZCode 下载地址不是官方 Windows x64 安装包。");
             }
             // A random suffix keeps concurrent downloads to the same target from sharing a partial
             // file. FileMode.CreateNew then guarantees the part file is fresh.
@@ -139,7 +139,7 @@ namespace ZCodeLink
                     }
                     if (response.StatusCode == HttpStatusCode.PartialContent)
                     {
-                        throw new ZCodeDownloadException("ZCode 下载服务器只返回了部分安装包，请重试。", 0);
+                        throw new ZCodeDownloadException("ZCode 下载服务器只返回了部分安装包，请重试。");
                     }
                     // After redirects, RequestMessage carries the final URI. The redirect target
                     // is checked against the same official-host rules, so a redirect cannot swap
@@ -147,15 +147,14 @@ namespace ZCodeLink
                     Uri finalUri = response.RequestMessage == null ? address : response.RequestMessage.RequestUri;
                     if (!IsOfficialDownload(finalUri))
                     {
-                        throw new ZCodeDownloadException("ZCode 下载被转向了非官方安装包地址，未运行安装器。", 0);
+                        throw new ZCodeDownloadException("ZCode 下载被转向了非官方安装包地址，未运行安装器。");
                     }
                     string media = response.Content.Headers.ContentType == null ? "" : response.Content.Headers.ContentType.MediaType;
                     if (media.StartsWith("text/", StringComparison.OrdinalIgnoreCase) || media.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        throw new ZCodeDownloadException("ZCode 官方下载返回了网页或错误信息，未运行安装器，请稍后重试。", 0);
+                        throw new ZCodeDownloadException("ZCode 官方下载返回了网页或错误信息，未运行安装器，请稍后重试。");
                     }
-                    long? expected = response.Content.Headers.ContentLength;
-                    long total = expected.HasValue ? expected.Value : -1;
+                    long total = response.Content.Headers.ContentLength ?? -1;
                     long received = 0;
                     using (Stream input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (FileStream output = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -180,7 +179,7 @@ namespace ZCodeLink
                         // completeness.
                         if (total >= 0 && received != total)
                         {
-                            throw new ZCodeDownloadException("ZCode 安装包下载不完整，请重试。", 0);
+                            throw new ZCodeDownloadException("ZCode 安装包下载不完整，请重试。");
                         }
                         // Flush(true) forces the data to disk before validation and the rename.
                         output.Flush(true);
@@ -194,19 +193,19 @@ namespace ZCodeLink
             }
             catch (OperationCanceledException)
             {
-                throw new ZCodeDownloadException("ZCode 安装包下载超时或已取消，请检查网络后重试。", 0);
+                throw new ZCodeDownloadException("ZCode 安装包下载超时或已取消，请检查网络后重试。");
             }
             catch (HttpRequestException)
             {
-                throw new ZCodeDownloadException("无法连接 ZCode 官方下载服务器，请检查网络或代理后重试。", 0);
+                throw new ZCodeDownloadException("无法连接 ZCode 官方下载服务器，请检查网络或代理后重试。");
             }
             catch (IOException)
             {
-                throw new ZCodeDownloadException("ZCode 安装包下载中断或无法保存，请检查网络及磁盘空间后重试。", 0);
+                throw new ZCodeDownloadException("ZCode 安装包下载中断或无法保存，请检查网络及磁盘空间后重试。");
             }
             catch (UnauthorizedAccessException)
             {
-                throw new ZCodeDownloadException("无法保存 ZCode 安装包，请检查下载目录权限后重试。", 0);
+                throw new ZCodeDownloadException("无法保存 ZCode 安装包，请检查下载目录权限后重试。");
             }
             finally
             {
@@ -225,7 +224,7 @@ namespace ZCodeLink
                 // be the DOS "MZ" signature, read little-endian as 0x5A4D.
                 if (stream.Length < 10L * 1024 * 1024 || reader.ReadUInt16() != 0x5A4D)
                 {
-                    throw new ZCodeDownloadException("ZCode 下载内容不是完整的 Windows 安装包，未运行安装器。", 0);
+                    throw new ZCodeDownloadException("ZCode 下载内容不是完整的 Windows 安装包，未运行安装器。");
                 }
                 // Offset 0x3C of the DOS header holds the file position of the PE header. It must
                 // lie past the 64-byte DOS header and leave room for a 4-byte signature, so a
@@ -234,13 +233,13 @@ namespace ZCodeLink
                 int peOffset = reader.ReadInt32();
                 if (peOffset < 0x40 || peOffset > stream.Length - 4)
                 {
-                    throw new ZCodeDownloadException("ZCode 安装包格式异常，未运行安装器。", 0);
+                    throw new ZCodeDownloadException("ZCode 安装包格式异常，未运行安装器。");
                 }
                 stream.Position = peOffset;
                 // "PE\0\0" read as a little-endian UInt32 is 0x00004550.
                 if (reader.ReadUInt32() != 0x00004550)
                 {
-                    throw new ZCodeDownloadException("ZCode 安装包格式异常，未运行安装器。", 0);
+                    throw new ZCodeDownloadException("ZCode 安装包格式异常，未运行安装器。");
                 }
             }
         }
