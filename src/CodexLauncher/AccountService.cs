@@ -244,10 +244,10 @@ namespace CodexLauncher
             return "$" + (GetLong(data, "quota") / QuotaPerUnit).ToString(format, CultureInfo.InvariantCulture);
         }
 
-        private static long GetLong(Dictionary<string, object> d, string key)
+        private static long GetLong(Dictionary<string, object> data, string key)
         {
-            if (d == null || !d.ContainsKey(key) || d[key] == null) return 0;
-            try { return Convert.ToInt64(d[key], CultureInfo.InvariantCulture); } catch { return 0; }
+            if (data == null || !data.ContainsKey(key) || data[key] == null) return 0;
+            try { return Convert.ToInt64(data[key], CultureInfo.InvariantCulture); } catch { return 0; }
         }
     }
 }

@@ -18,20 +18,20 @@ namespace CodexLauncher
             // The id is parsed and re-formatted so cache keys and file patterns use one canonical
             // form.
             Guid requested; if (!Guid.TryParse(threadId, out requested)) return Pending("", "task_unidentified");
-            string expected = requested.ToString("D");
+            string canonicalId = requested.ToString("D");
             try
             {
                 string root = Path.GetFullPath(codexHome);
-                string key = root + "|" + expected;
+                string key = root + "|" + canonicalId;
                 CachedSnapshot cached; lock (Gate) Cache.TryGetValue(key, out cached);
                 // A cached path is reused while the file exists, which skips the directory search.
-                string path = cached != null && File.Exists(cached.Path) ? cached.Path : FindSession(root, expected);
-                if (path == null) return Pending(expected, "session_pending");
+                string path = cached != null && File.Exists(cached.Path) ? cached.Path : FindSession(root, canonicalId);
+                if (path == null) return Pending(canonicalId, "session_pending");
                 FileInfo info = new FileInfo(path); long length = info.Length; long modified = info.LastWriteTimeUtc.Ticks;
                 // Unchanged length and write time mean the cached result still holds; a copy is
                 // returned so callers cannot alter the cached entry.
                 if (cached != null && cached.Path == path && cached.Length == length && cached.Modified == modified) return new Dictionary<string, object>(cached.Snapshot);
-                Dictionary<string, object> snapshot = ReadSession(path, expected);
+                Dictionary<string, object> snapshot = ReadSession(path, canonicalId);
                 lock (Gate)
                 {
                     // Keeps at most 128 entries by removing one existing key before a new one is
@@ -41,7 +41,7 @@ namespace CodexLauncher
                 }
                 return new Dictionary<string, object>(snapshot);
             }
-            catch { return Pending(expected, "read_pending"); }
+            catch { return Pending(canonicalId, "read_pending"); }
         }
         private static string FindSession(string root, string threadId)
         {
