@@ -624,8 +624,8 @@ namespace CodexLauncher
             }
             // A winner needs a final score of at least 80, which includes the flat 50 every
             // eligible target gets. For example, a page titled "Codex" at an app: URL with
-            // index.html scores 120+180+60+50 (80 more when the URL names codex), while a blank page with nothing else scores
-            // -200+50 and is never returned.
+            // index.html scores 120+180+60+50 (80 more when the URL names codex), while a blank
+            // page with nothing else scores -200+50 and is never returned.
             return bestScore >= 80 ? best : null;
         }
 
